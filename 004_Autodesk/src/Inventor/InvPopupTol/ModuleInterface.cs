@@ -1,0 +1,12 @@
+namespace Autodesk.Inventor.InvPopupTol
+{
+    public static class ModuleInterface
+    {
+        public static bool Initialize()
+        {
+            // The constructor registers the factory, so the instance need not be kept.
+            PopupTol.CommTermFactory commTermFactory = new PopupTol.CommTermFactory();
+            return true;
+        }
+    }
+}
