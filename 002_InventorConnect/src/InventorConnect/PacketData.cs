@@ -198,10 +198,33 @@ namespace InventorConnect
     }
 
     [DataContract]
+    public class SignUrlRequestData
+    {
+        [DataMember(Name = "id", EmitDefaultValue = false)]
+        public string Id { get; set; }
+
+        [DataMember(Name = "url", EmitDefaultValue = false)]
+        public string Url { get; set; }
+
+        [DataMember(Name = "method", EmitDefaultValue = false)]
+        public string Method { get; set; }
+    }
+
+    [DataContract]
     public class SignUrlRequestPacket : PacketBase
     {
         [DataMember(Name = "data", EmitDefaultValue = false)]
         public SignUrlRequestData Data { get; set; }
+    }
+
+    [DataContract]
+    public class SignedUrlData : DataBase
+    {
+        [DataMember(Name = "id", EmitDefaultValue = false)]
+        public string Id { get; set; }
+
+        [DataMember(Name = "signedUrl", EmitDefaultValue = false)]
+        public string SignedUrl { get; set; }
     }
 
     [DataContract]
