@@ -142,7 +142,7 @@ namespace InventorConnect
                     // Handling Message Event
                     _webSocket.OnMessage += (sender, e) =>
                     {
-                        if (e.Type == Opcode.Text)
+                        if (e.IsText)
                         {
                             PacketBase eventData = JsonParser.Parse<PacketBase>(e.Data);
                             if (eventData != null)

@@ -2,6 +2,7 @@ using System;
 using Inventor;
 using System.Configuration;
 using System.Windows.Forms;
+using Environment = System.Environment;
 
 
 namespace InventorConnect

@@ -1,6 +1,7 @@
 using Inventor;
 using System;
 using System.Windows.Forms;
+using View = Inventor.View;
 
 namespace InventorConnect
 {
@@ -19,6 +20,54 @@ namespace InventorConnect
             _addInServer = AddInServer;
             _inventorApplicationEvents = null;
             _inventorDockableWindowEvents = null;
+        }
+
+        /// <summary>
+        /// Attaches the handlers to the application events and the dockable-window events.
+        /// </summary>
+        public void StartHandler()
+        {
+            Inventor.Application inventorApp = _addInServer.GetInventorApp();
+
+            _inventorApplicationEvents = inventorApp.ApplicationEvents;
+            _inventorApplicationEvents.OnActivateView += _InventorApplicationEvents_OnActivateView;
+            _inventorApplicationEvents.OnDeactivateView += _InventorApplicationEvents_OnDeactivateView;
+            _inventorApplicationEvents.OnCloseView += _InventorApplicationEvents_OnCloseView;
+            _inventorApplicationEvents.OnMoveView += _InventorApplicationEvents_OnMoveView;
+            _inventorApplicationEvents.OnResizeView += _InventorApplicationEvents_OnResizeView;
+            _inventorApplicationEvents.OnActivateWebView += _InventorApplicationEvents_OnActivateWebView;
+            _inventorApplicationEvents.OnDeactivateWebView += _InventorApplicationEvents_OnDeactivateWebView;
+            _inventorApplicationEvents.OnCloseWebView += ApplicationEvents_OnCloseWebView;
+            _inventorApplicationEvents.OnCloseDocument += _InventorApplicationEvents_OnCloseDocument;
+
+            _inventorDockableWindowEvents = inventorApp.UserInterfaceManager.DockableWindows.Events;
+            _inventorDockableWindowEvents.OnHide += _inventorDockableWindowEvents_OnHide;
+        }
+
+        /// <summary>
+        /// Detaches what StartHandler attached; a second call does nothing.
+        /// </summary>
+        public void StopHandler()
+        {
+            if (_inventorApplicationEvents != null)
+            {
+                _inventorApplicationEvents.OnActivateView -= _InventorApplicationEvents_OnActivateView;
+                _inventorApplicationEvents.OnDeactivateView -= _InventorApplicationEvents_OnDeactivateView;
+                _inventorApplicationEvents.OnCloseView -= _InventorApplicationEvents_OnCloseView;
+                _inventorApplicationEvents.OnMoveView -= _InventorApplicationEvents_OnMoveView;
+                _inventorApplicationEvents.OnResizeView -= _InventorApplicationEvents_OnResizeView;
+                _inventorApplicationEvents.OnActivateWebView -= _InventorApplicationEvents_OnActivateWebView;
+                _inventorApplicationEvents.OnDeactivateWebView -= _InventorApplicationEvents_OnDeactivateWebView;
+                _inventorApplicationEvents.OnCloseWebView -= ApplicationEvents_OnCloseWebView;
+                _inventorApplicationEvents.OnCloseDocument -= _InventorApplicationEvents_OnCloseDocument;
+                _inventorApplicationEvents = null;
+            }
+
+            if (_inventorDockableWindowEvents != null)
+            {
+                _inventorDockableWindowEvents.OnHide -= _inventorDockableWindowEvents_OnHide;
+                _inventorDockableWindowEvents = null;
+            }
         }
 
         /// <summary>
