@@ -108,6 +108,7 @@ namespace InventorConnect
         private const string _sectionName = "UISettingsSection";
         private readonly InventorConnectAddInServer _addInServer = null;
         private UISettingsSection _uiConfigSection = null;
+        private Configuration _config = null;
 
         public InventorConnectUIConfiguration(InventorConnectAddInServer addInServer)
         {
@@ -133,6 +134,7 @@ namespace InventorConnect
             ExeConfigurationFileMap configFileMap = new ExeConfigurationFileMap();
             configFileMap.ExeConfigFilename = userAppData + "\\InventorConnectUIConfiguration.config";
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None );
+            _config = config;
 
             if (config != null)
             {
@@ -251,7 +253,7 @@ namespace InventorConnect
 
             try 
             {
-                uiConfigSection.CurrentConfiguration.Save(ConfigurationSaveMode.Modified);
+                _config.Save(ConfigurationSaveMode.Modified);
                 // Makes the next read of this section reload from disk rather than a cached copy.
                 ConfigurationManager.RefreshSection(_sectionName);
             }
