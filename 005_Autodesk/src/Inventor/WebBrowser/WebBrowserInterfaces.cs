@@ -11,6 +11,24 @@ namespace Autodesk.Inventor.WebBrowser
     #region Web Browser Reference
 
     /// <summary>
+    /// A web browser control as the event handlers and frames see it.
+    /// </summary>
+    public interface IWebBrowser
+    {
+        /// <summary>
+        /// Gets a value indicating whether the control has been disposed.
+        /// </summary>
+        bool IsDisposed { get; }
+    }
+
+    /// <summary>
+    /// Base of the interfaces that receive a web browser's events.
+    /// </summary>
+    public interface IWebBrowserEvents
+    {
+    }
+
+    /// <summary>
     /// Processes a client request to enter credentials for a proxy or a web
     /// server.
     /// </summary>

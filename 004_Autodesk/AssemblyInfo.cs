@@ -1,0 +1,5 @@
+using System.Reflection;
+using Autodesk.InventorBuilder;
+
+[assembly: AssemblyVersion(VersionInfo.AssemblyVersion)]
+[assembly: AssemblyCopyright(VersionInfo.CopyRightFrom2019)]
