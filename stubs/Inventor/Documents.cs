@@ -2,8 +2,6 @@
 // application events. Host-side acts that raise events (before, then after): Application.ActivateView,
 // Document.Close, Document.Change, TransactionManager.Undo / Redo.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;

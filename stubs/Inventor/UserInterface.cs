@@ -1,9 +1,7 @@
 // Plain stand-in of the CAD host (see Application.cs): web browser dialogs, dockable windows and the
 // ribbon's button definitions. Host-side acts that raise events: WebBrowserDialog.Close (OnClose,
-// before then after), DockableWindow.Visible going false (OnHide), ButtonDefinition.Execute (OnExecute).
+// before then after), DockableWindow.Close (OnHide), ButtonDefinition.Execute (OnExecute).
 using System;
-using System.Collections;
-using System.Collections.Generic;
 
 namespace Inventor
 {
@@ -91,7 +89,6 @@ namespace Inventor
     public class DockableWindow
     {
         private readonly DockableWindows _windows;
-        private bool _visible;
 
         internal DockableWindow(DockableWindows windows, string clientId, string internalName, string title)
         {
@@ -114,21 +111,16 @@ namespace Inventor
         public int Width { get; set; } = 300;
         public int HWND { get { return 0; } }
 
+        public bool Visible { get; set; }
+
         /// <summary>
-        /// Hiding the window (by the add-in or by the user) raises OnHide before and after.
+        /// Host side: the user closes the window: OnHide before, it is hidden, OnHide after.
         /// </summary>
-        public bool Visible
+        public void Close()
         {
-            get { return _visible; }
-            set
-            {
-                bool hiding = _visible && !value;
-                if (hiding)
-                    _windows.Events.FireHide(this, EventTimingEnum.kBefore);
-                _visible = value;
-                if (hiding)
-                    _windows.Events.FireHide(this, EventTimingEnum.kAfter);
-            }
+            _windows.Events.FireHide(this, EventTimingEnum.kBefore);
+            Visible = false;
+            _windows.Events.FireHide(this, EventTimingEnum.kAfter);
         }
 
         public void Move(int Top, int Left, int Height, int Width)
