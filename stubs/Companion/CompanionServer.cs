@@ -53,10 +53,10 @@ namespace Companion
             return StorePath() + "ports.json";
         }
 
-        /// <summary>The socket port named by ports.json.</summary>
-        public static int ReadSocketPort()
+        /// <summary>The ports named by ports.json.</summary>
+        public static Ports ReadPorts()
         {
-            return int.Parse(Json.Read<Ports>(File.ReadAllText(PortsFile())).Socket);
+            return Json.Read<Ports>(File.ReadAllText(PortsFile()));
         }
 
         public void Start()

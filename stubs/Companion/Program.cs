@@ -83,7 +83,7 @@ namespace Companion
             }
             if (args.Length >= 2 && args[0] == "page")
             {
-                using (var page = new PageClient(CompanionServer.ReadSocketPort()))
+                using (var page = new PageClient(int.Parse(CompanionServer.ReadPorts().Socket)))
                 {
                     page.Send(args[1], args.Length > 2 ? args[2] : null);
                     DateTime end = DateTime.Now.AddSeconds(args.Length > 3 ? int.Parse(args[3]) : 5);

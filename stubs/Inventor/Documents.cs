@@ -138,7 +138,8 @@ namespace Inventor
             {
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                     graphics.Clear(Color.White);
-                bitmap.Save(FullFileName, ImageFormat.Bmp);
+                using (FileStream file = File.Create(FullFileName))
+                    bitmap.Save(file, ImageFormat.Bmp);
             }
         }
     }
