@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using AddinNETFramework;
 using Companion;
@@ -31,6 +33,9 @@ public class SocketJobsTests : IDisposable
     private static readonly string Settings = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
         "Autodesk", "Inventor " + new SoftwareVersion().DisplayVersion, "InventorConnectUIConfiguration.config");
     private static readonly string Exports = Path.Combine(CompanionServer.StorePath(), "Inventor Connect");
+
+    // ports.json is read once per process, so the server of every test takes the same two free ports.
+    private static readonly int[] FreePorts = TakeFreePorts();
 
     private readonly string _savedPorts = ReadIfAny(CompanionServer.PortsFile());
     private readonly string _savedSettings = ReadIfAny(Settings);
@@ -61,6 +66,17 @@ public class SocketJobsTests : IDisposable
         if (Directory.Exists(Exports)) Directory.Delete(Exports, true);
     }
 
+    private static int[] TakeFreePorts()
+    {
+        TcpListener http = new TcpListener(IPAddress.Loopback, 0), socket = new TcpListener(IPAddress.Loopback, 0);
+        http.Start();
+        socket.Start();
+        int[] ports = { ((IPEndPoint)http.LocalEndpoint).Port, ((IPEndPoint)socket.LocalEndpoint).Port };
+        http.Stop();
+        socket.Stop();
+        return ports;
+    }
+
     private static string ReadIfAny(string file)
     {
         return File.Exists(file) ? File.ReadAllText(file) : null;
@@ -81,7 +97,7 @@ public class SocketJobsTests : IDisposable
     {
         _app = new Inventor.Application { SubscriptionStatus = SubscriptionStatusEnum.kSubscriptionEnabled };
         _doc = _app.Documents.Open(document, true);
-        _server = new CompanionServer(plugins);
+        _server = new CompanionServer(plugins, FreePorts[0], FreePorts[1]);
         _server.Start();
         _ports = CompanionServer.ReadPorts();
         _page = new PageClient(int.Parse(_ports.Socket));
