@@ -122,10 +122,10 @@ public class SocketJobsTests : IDisposable
         Assert.Contains("at InventorConnect." + from + " (", stop.StackTrace);
     }
 
-    /// <summary>Whether the socket package logged a MessageBox shown by that method of the add-in.</summary>
-    private bool LoggedMessageBox(string from)
+    /// <summary>How many MessageBoxes shown by that method of the add-in the socket package logged.</summary>
+    private int LoggedMessageBoxes(string from)
     {
-        return Regex.IsMatch(_log.ToString(), @"MessageBox\.Show \(System\.String text\)[^\n]*\n\s*at InventorConnect\." + Regex.Escape(from) + " ");
+        return Regex.Matches(_log.ToString(), @"MessageBox\.Show \(System\.String text\)[^\n]*\n\s*at InventorConnect\." + Regex.Escape(from) + " ").Count;
     }
 
     private static string Take(BlockingCollection<string> from, List<string> kept, string fragment)
@@ -232,7 +232,7 @@ public class SocketJobsTests : IDisposable
         _app.ActivateView(new Inventor.View(_doc));
 
         Assert.Null(_addIn.GetView());
-        Assert.True(LoggedMessageBox("InventorConnectLwsCommunicator.ReceivedPluginExists"));
+        Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedPluginExists"));
         Assert.IsType<TypeLoadException>(Record.Exception(() => _addIn.UpdateEntryButtonVisableStatus(false)));
     }
 
@@ -337,7 +337,7 @@ public class SocketJobsTests : IDisposable
         Assert.Equal("InventorConnectCefView", panel.InternalName);
         Assert.True(panel.Visible);
         Assert.Equal(PluginUrl("panel.html?pid=") + Process.GetCurrentProcess().Id + "&port=" + _ports.Socket + "&language=en-US", panel.Url);
-        Assert.True(LoggedMessageBox("InventorConnectLwsCommunicator.ReceivedShowPanel"));
+        Assert.Equal(2, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedShowPanel"));
         Assert.IsType<TypeLoadException>(Record.Exception(() => _addIn.UpdateEntryButtonVisableStatus(false)));
 
         ShowDialog();
@@ -347,5 +347,177 @@ public class SocketJobsTests : IDisposable
 
         Assert.False(panel.Visible);
         Assert.Null(Dialog("InventorConnectWebDialog"));
+    }
+
+    // Job 9: a page's request is signed and sent back; a browser URL is signed and opened (Mono here
+    // has no handler for URLs, so the open fails into the handler's message box); do-signin signs
+    // in through the host and sends the auth status.
+    [Fact]
+    public void Job9_SignUrlSignBrowserUrlDoSignIn()
+    {
+        Activate(Bracket, Plugin);
+        new Autodesk.WebServicesUI.CWebServicesUIManager().Logout();
+
+        _page.Send("sign-url-request", "{\"id\":\"7\",\"url\":\"https://developer.example.com/a?b=1\",\"method\":\"post\"}");
+        SignedUrlData signed = JsonParser.Parse<SignedUrlPacket>(Take(_page.Received, _pageKept, "\"id\":\"7\"")).LwsData;
+        Assert.StartsWith("https://developer.example.com/a?b=1&signature=", signed.SignedUrl);
+        _page.Send("sign-browser-url", "{\"url\":\"https://developer.example.com/a\"}");
+        _page.Send("do-signin", null);
+
+        AuthStatusInData status = JsonParser.Parse<AuthStatusInPacket>(Take(_page.Received, _pageKept, "\"status\":true")).LwsData;
+        Assert.False(string.IsNullOrEmpty(status.AccessToken));
+        Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceiveSignBrowserUrlRequest"));
+    }
+
+    // Job 10: the help topic is shown through the host's help manager.
+    [Fact]
+    public void Job10_ConnectLaunchHelp_ShowsTopic()
+    {
+        Activate(Bracket, Plugin);
+
+        _page.Send("connect-launch-help", "{\"contextId\":\"GUID-SHARE\"}");
+        Sync();
+
+        Assert.Equal(new KeyValuePair<string, string>("ADMAPI_20_2.chm", "GUID-SHARE"), Assert.Single(_app.HelpManager.TopicsShown));
+    }
+
+    // Job 13, document closed: the shared document is no longer exported; the path goes to the
+    // document-not-open message instead.
+    [Fact]
+    public void Job13_SharedDocumentClosed_NotExported()
+    {
+        Activate(Bracket, Plugin);
+        string sessionId = ShowDialog();
+
+        _doc.Close();
+        Send("init-collaboration", sessionId);
+        Sync();
+
+        Assert.False(PageKept("svf-translation-started"));
+        Assert.False(File.Exists(SessionFiles(sessionId)[0]));
+        Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedStartCollaboration"));
+    }
+
+    // Job 13, the user closes the collaboration dialog: its rectangle is saved and the session's
+    // files are deleted.
+    [Fact]
+    public void Job13_CollaborationDialogClosed_RectangleSavedFilesDeleted()
+    {
+        Activate(Bracket, Plugin);
+        string sessionId = ShowDialog();
+        Send("preview-design-share", sessionId);
+        Sync();
+        WebBrowserDialog dialog = Dialog("InventorConnectWebDialog");
+        dialog.Top = 40; dialog.Left = 30; dialog.Height = 500; dialog.Width = 700;
+
+        dialog.Close();
+
+        UIRect saved = new UIRect();
+        new InventorConnectUIConfiguration(_addIn).ReadDesignShareDialogSetting(ref saved);
+        Assert.Equal("40 30 500 700", saved.ToString());
+        AssertSessionFilesDeleted(sessionId);
+        Assert.Null(Dialog("InventorConnectWebDialog"));
+    }
+
+    // Job 15: the dialogs are closed, the exported files deleted and the panel's place saved; then
+    // hiding the panel reaches the entry button (WPF), so its removal, the handler's stop and the
+    // socket's close, which follow, are not run here.
+    [Fact]
+    public void Job15_Deactivate_ClosesDialogsDeletesFilesSavesPanel()
+    {
+        Activate(Bracket, Plugin);
+        string sessionId = ShowDialog();
+        Send("preview-design-share", sessionId);
+        _page.Send("internal-browser", "{\"url\":\"svf=a\"}");
+        _page.Send("ret-design-share", "\"true\"");
+        Sync();
+        Assert.Equal(3, _app.WebBrowserDialogs.Cast<WebBrowserDialog>().Count());
+        DockableWindow panel = _app.UserInterfaceManager.DockableWindows.Cast<DockableWindow>().Single();
+        panel.DockingState = DockingStateEnum.kFloat;
+        panel.Move(5, 6, 700, 400);
+
+        AssertMessageBox(Record.Exception(() => _addIn.Deactivate()), "InventorConnectAddInServer.Deactivate");
+
+        Assert.Empty(_app.WebBrowserDialogs);
+        AssertSessionFilesDeleted(sessionId);
+        DockingStateEnum dockState = DockingStateEnum.kDockRight;
+        UIRect place = new UIRect();
+        new InventorConnectUIConfiguration(_addIn).ReadDockablePanelSetting(ref dockState, ref place);
+        Assert.Equal(DockingStateEnum.kFloat, dockState);
+        Assert.Equal("5 6 700 400", place.ToString());
+        Assert.False(panel.Visible);
+    }
+
+    // SetUrl takes only the plugin's .html pages (else dialog.html stays); the query's values are escaped.
+    [Fact]
+    public void ShowDialog_OnlyPluginHtmlPages_QueryEscaped()
+    {
+        Activate("/designs/my part&v=2.ipt", Plugin);
+
+        ShowDialog(PluginUrl("dialog.php"));
+        Assert.StartsWith(PluginUrl("dialog.html?"), Dialog("InventorConnectWebDialog").Url);
+        ShowDialog("http://localhost:1/invconnect-plugin/share.html");
+        Assert.StartsWith(PluginUrl("dialog.html?"), Dialog("InventorConnectWebDialog").Url);
+        ShowDialog(PluginUrl("Share.HTML"));
+
+        string url = Dialog("InventorConnectWebDialog").Url;
+        Assert.StartsWith(PluginUrl("share.html?"), url);
+        Assert.Contains("&document-name=my%20part%26v%3D2.ipt&share-title=my%20part%26v%3D2&", url);
+    }
+
+    // A wrong environment, then a wrong document type: no sign-in and no dialog; the unsupported
+    // message instead.
+    [Fact]
+    public void ShowDialog_WrongEnvironmentOrDocumentType_UnsupportedMessage()
+    {
+        Activate(Bracket, Plugin);
+
+        _app.ActiveEnvironment = new Inventor.Environment("DLxDrawingEnvironment");
+        _page.Send("show-dialog", JsonParser.Stringify(PluginUrl("dialog.html")));
+        Sync();
+        Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedShowDialog"));
+
+        _app.ActiveEnvironment = new Inventor.Environment("PMxPartEnvironment");
+        _app.ActiveDocument = _app.ActiveEditDocument = _app.Documents.Open("/designs/sheet.idw", false);
+        _page.Send("show-dialog", JsonParser.Stringify(PluginUrl("dialog.html")));
+        Sync();
+        Assert.Equal(2, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedShowDialog"));
+
+        Assert.Null(Dialog("InventorConnectWebDialog"));
+        Assert.False(PageKept("auth-status") || PageKept("get-design-share"));
+    }
+
+    // Showing the dialog for another file deletes the first session's files and starts a new session.
+    [Fact]
+    public void ShowDialog_AnotherFile_DeletesFirstSessionFiles()
+    {
+        Activate(Bracket, Plugin);
+        string first = ShowDialog();
+        Send("preview-design-share", first);
+        Sync();
+        Assert.All(SessionFiles(first), file => Assert.True(File.Exists(file), file));
+
+        _app.ActiveDocument = _app.ActiveEditDocument = _app.Documents.Open("/designs/frame.iam", false);
+        _app.ActiveEnvironment = new Inventor.Environment("AMxAssemblyEnvironment");
+        string second = ShowDialog();
+
+        Assert.NotEqual(first, second);
+        AssertSessionFilesDeleted(first);
+        Assert.True(File.Exists(SessionFiles(second)[1]));
+    }
+
+    // Signing refuses an HTTP method it does not know (no answer); a URL that is not http(s) is not
+    // opened (no attempt, so no message box).
+    [Fact]
+    public void Signing_UnknownMethodRefused_NonWebUrlNotOpened()
+    {
+        Activate(Bracket, Plugin);
+
+        _page.Send("sign-url-request", "{\"id\":\"8\",\"url\":\"https://developer.example.com/a\",\"method\":\"FETCH\"}");
+        _page.Send("sign-browser-url", "{\"url\":\"file:///etc/hosts\"}");
+        Sync();
+
+        Assert.False(_pageKept.Exists(t => t.Contains("\"id\":\"8\"")));
+        Assert.Equal(0, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceiveSignBrowserUrlRequest"));
     }
 }
