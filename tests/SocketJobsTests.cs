@@ -183,11 +183,14 @@ public class SocketJobsTests : IDisposable
         return _app.WebBrowserDialogs[internalName];
     }
 
-    /// <summary>The page's show-dialog; returns the session id of the dialog the add-in showed.</summary>
+    /// <summary>
+    /// The page's show-dialog, answered with get-design-share and the active document's file; returns
+    /// the session id of the dialog the add-in showed.
+    /// </summary>
     private string ShowDialog(string url = null)
     {
         _page.Send("show-dialog", JsonParser.Stringify(url ?? PluginUrl("dialog.html")));
-        PageGot<LwsPacket>("get-design-share");
+        Assert.Equal(_app.ActiveDocument.FullFileName, PageGot<LwsPacket>("get-design-share").LwsData);
         string dialogUrl = Dialog("InventorConnectWebDialog").Url;
         return dialogUrl.Substring(dialogUrl.IndexOf("session-id=") + "session-id=".Length, 36);
     }
