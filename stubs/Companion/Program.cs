@@ -7,7 +7,7 @@ using WebSocketSharp;
 
 namespace Companion
 {
-    /// <summary>A web page's side of the socket: joins a room, sends events, keeps what it receives.</summary>
+    /// <summary>A web page's side of the socket: joins the add-in's room, sends events, keeps what it receives.</summary>
     public class PageClient : IDisposable
     {
         public const string AddInRoom = "inv-connect";
@@ -16,12 +16,12 @@ namespace Companion
 
         public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
 
-        public PageClient(int socketPort, string room = AddInRoom)
+        public PageClient(int socketPort)
         {
             _socket = new WebSocket("ws://localhost:" + socketPort);
             _socket.OnMessage += (sender, e) => Received.Add(e.Data);
             _socket.Connect();
-            Send("announce", Json.Write(new RoomData { Room = room }));
+            Send("announce", Json.Write(new RoomData { Room = AddInRoom }));
         }
 
         /// <summary>Sends {"event": name, "data": dataJson}; dataJson is JSON text, or null for none.</summary>
@@ -35,21 +35,6 @@ namespace Companion
         {
             string text;
             return Received.TryTake(out text, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)) ? text : null;
-        }
-
-        /// <summary>The next received message of that event within the time given, or null.</summary>
-        public string WaitFor(string eventName, int milliseconds)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-            string text;
-            while ((text = Next(end)) != null)
-            {
-                if (Json.Read<Packet>(text).Event == eventName)
-                {
-                    return text;
-                }
-            }
-            return null;
         }
 
         public void Dispose()
