@@ -191,21 +191,26 @@ public class JournalerTests
     public void LoggerRefusesASecondAddAndAnUnknownRemove()
     {
         string folder = NewFolder();
-        using (var journaler = new Journaler(folder, "t"))
+        string kept = Run(() =>
         {
-            Assert.Throws<Exception>(() => DCM2.RemoveJournaler(journaler));
-            DCM2.AddJournaler(journaler);
-            try
+            using (var journaler = new Journaler(folder, "t"))
             {
-                Assert.Throws<Exception>(() => DCM2.AddJournaler(journaler));
+                Assert.Throws<Exception>(() => DCM2.RemoveJournaler(journaler));
+                DCM2.AddJournaler(journaler);
+                try
+                {
+                    Assert.Throws<Exception>(() => DCM2.AddJournaler(journaler));
+                }
+                finally
+                {
+                    DCM2.RemoveJournaler(journaler);
+                }
+                new DCM2();
             }
-            finally
-            {
-                DCM2.RemoveJournaler(journaler);
-            }
-            new DCM2();
-        }
+        });
+        // The journaler that stayed added journals the solver; the removed one doesn't.
         Assert.Empty(Directory.GetFiles(folder));
+        Assert.Equal(new[] { "DCM2..ctor" }, Funcs(Load(kept)));
     }
 
     [Fact]
