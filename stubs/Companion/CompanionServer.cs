@@ -10,8 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.Text;
+using AddinNETFramework;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -56,14 +55,14 @@ namespace Companion
         /// <summary>The ports named by ports.json.</summary>
         public static Ports ReadPorts()
         {
-            return Json.Read<Ports>(File.ReadAllText(PortsFile()));
+            return Read<Ports>(File.ReadAllText(PortsFile()));
         }
 
         public void Start()
         {
             _server.Start();
             Directory.CreateDirectory(StorePath());
-            File.WriteAllText(PortsFile(), Json.Write(new Ports { Http = _httpPort.ToString(), Socket = SocketPort.ToString() }));
+            File.WriteAllText(PortsFile(), JsonParser.Stringify(new Ports { Http = _httpPort.ToString(), Socket = SocketPort.ToString() }));
         }
 
         public void Dispose()
@@ -71,17 +70,23 @@ namespace Companion
             _server.Stop();
         }
 
+        /// <summary>The packet or file read as T; text that is not JSON of T's shape throws.</summary>
+        internal static T Read<T>(string text) where T : class
+        {
+            return JsonParser.Parse<T>(text) ?? throw new SerializationException("Not JSON of " + typeof(T).Name + ": " + text);
+        }
+
         internal void Handle(RoomMember sender, string text)
         {
-            Packet packet = Json.Read<Packet>(text);
+            Packet packet = Read<Packet>(text);
             if (packet.Event == "announce")
             {
-                sender.Room = Json.Read<Packet<RoomData>>(text).Data.Room;
+                sender.Room = Read<Packet<RoomData>>(text).Data.Room;
             }
             else if (packet.Event == "plugin-exists")
             {
-                string plugin = Json.Read<Packet<PluginData>>(text).Data.Plugin;
-                sender.Reply(Json.Write(new Packet<PluginData> {
+                string plugin = Read<Packet<PluginData>>(text).Data.Plugin;
+                sender.Reply(JsonParser.Stringify(new Packet<PluginData> {
                     Event = packet.Event,
                     Data = new PluginData { Plugin = plugin, Found = Plugins.Contains(plugin) }
                 }));
@@ -168,25 +173,5 @@ namespace Companion
 
         [DataMember(Name = "socket")]
         public string Socket { get; set; }
-    }
-
-    public static class Json
-    {
-        public static T Read<T>(string text)
-        {
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(text)))
-            {
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-            }
-        }
-
-        public static string Write<T>(T value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
-                return Encoding.UTF8.GetString(stream.ToArray());
-            }
-        }
     }
 }

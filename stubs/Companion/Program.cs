@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using AddinNETFramework;
 using WebSocketSharp;
 
 namespace Companion
@@ -21,13 +22,13 @@ namespace Companion
             _socket = new WebSocket("ws://localhost:" + socketPort);
             _socket.OnMessage += (sender, e) => Received.Add(e.Data);
             _socket.Connect();
-            Send("announce", Json.Write(new RoomData { Room = AddInRoom }));
+            Send("announce", JsonParser.Stringify(new RoomData { Room = AddInRoom }));
         }
 
         /// <summary>Sends {"event": name, "data": dataJson}; dataJson is JSON text, or null for none.</summary>
         public void Send(string eventName, string dataJson)
         {
-            _socket.Send("{\"event\":" + Json.Write(eventName) + (dataJson == null ? "" : ",\"data\":" + dataJson) + "}");
+            _socket.Send("{\"event\":" + JsonParser.Stringify(eventName) + (dataJson == null ? "" : ",\"data\":" + dataJson) + "}");
         }
 
         /// <summary>The next received message before the time given, or null.</summary>
