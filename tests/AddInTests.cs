@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Inventor;
 using InventorConnect;
 using WebSocketSharp.Server;
@@ -76,7 +77,8 @@ public class AddInTests
         Assert.StartsWith(DefaultHttpPort + " ", ActivateInFreshDomain("{\"http\": 1111, \"socket\"")[0]);
     }
 
-    // Connect tries the configured socket port, then falls back to the default one.
+    // Connect tries the configured socket port, then falls back to the default one; once the
+    // server has closed the link, Connect tries anew.
     [Fact]
     public void Connect_ConfiguredPortRefused_FallsBackToDefaultSocketPort()
     {
@@ -91,7 +93,10 @@ public class AddInTests
 
             Assert.True(communicator.Connect());
             Assert.Equal(DefaultSocketPort, ServerData.SocketPort);
-            communicator.Disconnect();
+
+            // The server closes the link: the next Connect tries again and finds no server.
+            socketServer.Stop();
+            Assert.True(SpinWait.SpinUntil(() => !communicator.Connect(), 5000));
         }
         finally
         {

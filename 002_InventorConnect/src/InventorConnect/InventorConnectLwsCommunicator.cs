@@ -296,6 +296,7 @@ namespace InventorConnect
                                         catch (Exception ex)
                                         {
                                             MessageBox.Show(ex.ToString());
+                                            break;
                                         }
                                         ReceivedSignUrlRequest(packet_SignUrl);
                                         break;
@@ -309,6 +310,7 @@ namespace InventorConnect
                                         catch (Exception ex)
                                         {
                                             MessageBox.Show(ex.ToString());
+                                            break;
                                         }
                                         ReceiveSignBrowserUrlRequest(packet_SignBrowserUrlRequest);
                                         break;
@@ -332,6 +334,7 @@ namespace InventorConnect
                     // Handling Close Event
                     _webSocket.OnClose += (sender, e) =>
                     {
+                        _isDisconnected = true;
                     };
                 }
             }

@@ -275,7 +275,7 @@ namespace InventorConnect
                         left_real = left_limit;
 
                     double top_local = (activeView.Height > height || activeView.Top > top_real) ? top_real : activeView.Top;
-                    double left_local = (activeView.Width > width || activeView.Top > left_real) ? left_real : activeView.Left;
+                    double left_local = (activeView.Width > width || activeView.Left > left_real) ? left_real : activeView.Left;
 
                     // The center is stored before the unscale, in view coordinates, because the
                     // timer compares it with raw cursor positions. For example, left 500 gives

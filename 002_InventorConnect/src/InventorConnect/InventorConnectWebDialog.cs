@@ -125,23 +125,28 @@ namespace InventorConnect
                         MakeSureShow3DIndicatorIs(false);
                     }
 
-                    string fileName = GenerateFullFilePathOfThumbnail();
-
-                    if (inventorApp.ActiveView != null)
+                    try
                     {
-                        // Any previous bitmap for this session is deleted before the new one is
-                        // written.
-                        if (File.Exists(fileName))
+                        string fileName = GenerateFullFilePathOfThumbnail();
+
+                        if (inventorApp.ActiveView != null)
                         {
-                            File.Delete(fileName);
+                            // Any previous bitmap for this session is deleted before the new one is
+                            // written.
+                            if (File.Exists(fileName))
+                            {
+                                File.Delete(fileName);
+                            }
+                            inventorApp.ActiveView.SaveAsBitmap(fileName, 110, 110);
                         }
-                        inventorApp.ActiveView.SaveAsBitmap(fileName, 110, 110);
                     }
-
-                    inventorApp.GeneralOptions.Show3DIndicator = oldShow3DIndicatorState;
-                    if (inventorApp.GeneralOptions.Show3DIndicator != oldShow3DIndicatorState)
+                    finally
                     {
-                        MakeSureShow3DIndicatorIs(oldShow3DIndicatorState);
+                        inventorApp.GeneralOptions.Show3DIndicator = oldShow3DIndicatorState;
+                        if (inventorApp.GeneralOptions.Show3DIndicator != oldShow3DIndicatorState)
+                        {
+                            MakeSureShow3DIndicatorIs(oldShow3DIndicatorState);
+                        }
                     }
 
                 }

@@ -197,7 +197,7 @@ namespace InventorConnect
                 if ( _collaborationPanel != null)
                 {
                     _collaborationPanel.Visible = false;
-                    _addInServer.UpdateEntryButtonVisableStatus(false);
+                    _addInServer.UpdateEntryButtonVisableStatus(true);
                 }
             }
             catch(Exception e )
