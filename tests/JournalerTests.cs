@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DraveVia;
@@ -15,10 +16,10 @@ public class JournalerTests
     }
 
     /// <summary>Journals the session into a new folder and returns the folder.</summary>
-    private static string Run(Action session, bool xmitEvaluates = false)
+    private static string Run(Action session, bool xmitEvaluates = false, List<MethodBase> xmitMethods = null)
     {
         string folder = NewFolder();
-        using (var journaler = new Journaler(folder, "t", xmitEvaluates))
+        using (var journaler = (xmitMethods != null) ? new Journaler(folder, "t", xmitMethods) : new Journaler(folder, "t", xmitEvaluates))
         {
             DCM2.AddJournaler(journaler);
             try
@@ -99,6 +100,11 @@ public class JournalerTests
         {
             files.ForEach(File.Delete);
         }
+
+        // A constructor gets only an End snapshot.
+        files = Journaler.ExtractXmits(JournalFile(Run(() => new DCM2(), xmitMethods: new List<MethodBase> { typeof(DCM2).GetConstructor(Type.EmptyTypes) })));
+        files.ForEach(File.Delete);
+        Assert.Equal(new[] { ".ctor0_end.xmt" }, files);
     }
 
     /// <summary>Calls, in-args and returns, with UIDs reduced to their labels.</summary>

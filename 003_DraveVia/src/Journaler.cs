@@ -50,7 +50,7 @@ namespace DraveVia
             return output;
         }
 
-        private object UIDHashLock = new object();
+        internal object UIDHashLock = new object();
         private object XmlWriterLock = new object();
         internal List<Type> UseOriginalType { get; } = new List<Type>();
         private string filenameRoot = null;
@@ -204,7 +204,8 @@ namespace DraveVia
                 Dictionary<string, uint> xmitCounts = new Dictionary<string, uint>();
                 Stack<uint> openXmits = new Stack<uint>();
                 // Snapshots nest like calls. A Start pushes its per-function index, and the next
-                // End pops it, so each End pairs with the innermost open Start.
+                // End pops it, so each End pairs with the innermost open Start. An End with no open
+                // Start, as a constructor's, takes the next index of its function.
                 while (xmlReader.ReadToFollowing("Xmit"))
                 {
                     bool isStart = xmlReader.GetAttribute("when") == "Start";
@@ -222,7 +223,7 @@ namespace DraveVia
                     }
                     else
                     {
-                        index = openXmits.Pop();
+                        index = (openXmits.Count > 0) ? openXmits.Pop() : xmitCounts[func]++;
                     }
                     // Example: the second Start of "Evaluate" gives "evaluate1_start.xmt". The
                     // file is written relative to the current directory, not next to the journal.
@@ -731,36 +732,40 @@ namespace DraveVia
             }
             Type type = this.original.GetType().GetElementType();
             bool useOriginalType = journaler.UseOriginalType.Contains(type);
-            foreach (var _obj in original)
+            // The lookup and the insert share the journaler's lock, as in GetJournalObject.
+            lock (journaler.UIDHashLock)
             {
-                writer.WriteStartElement("e");
-                if (_obj == null)
+                foreach (var _obj in original)
                 {
-                    writer.WriteValue("null");
+                    writer.WriteStartElement("e");
+                    if (_obj == null)
+                    {
+                        writer.WriteValue("null");
+                    }
+                    else if (type == typeof(double))
+                    {
+                        writer.WriteValue(((double)_obj).ToString("e17"));
+                    }
+                    else if (useOriginalType)
+                    {
+                        writer.WriteValue(_obj.ToString());
+                    }
+                    else if (journaler.UIDHash.ContainsKey(_obj))
+                    {
+                        writer.WriteValue(journaler.GetJournalObjectFromHash(_obj, writer).ToString());
+                    }
+                    else if (type.IsArray)
+                    {
+                        ((IJournible)new JournalArrayObject((Array)_obj)).WriteXml(writer, journaler);
+                    }
+                    else
+                    {
+                        // Constructing the JournalObject registers the element, so a later occurrence
+                        // reuses its UID.
+                        writer.WriteValue(new JournalObject(journaler, writer, _obj).ToString());
+                    }
+                    writer.WriteEndElement();
                 }
-                else if (type == typeof(double))
-                {
-                    writer.WriteValue(((double)_obj).ToString("e17"));
-                }
-                else if (useOriginalType)
-                {
-                    writer.WriteValue(_obj.ToString());
-                }
-                else if (journaler.UIDHash.ContainsKey(_obj))
-                {
-                    writer.WriteValue(journaler.GetJournalObjectFromHash(_obj, writer).ToString());
-                }
-                else if (type.IsArray)
-                {
-                    ((IJournible)new JournalArrayObject((Array)_obj)).WriteXml(writer, journaler);
-                }
-                else
-                {
-                    // Constructing the JournalObject registers the element, so a later occurrence
-                    // reuses its UID.
-                    writer.WriteValue(new JournalObject(journaler, writer, _obj).ToString());
-                }
-                writer.WriteEndElement();
             }
         }
         public JournalArrayObject(Array original)
