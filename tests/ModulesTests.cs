@@ -57,13 +57,13 @@ public class WebBrowserBridgeTests
     }
 
     [Fact]
-    public void QueryReturnsTheHostsAnswer()
+    public void QuerySendsKeyAndReturnsTheHostsAnswer()
     {
-        var answer = OpenBridge(w => w._WriteString("{\"units\":\"mm\"}")).Query("settings", "{}");
+        var answer = OpenBridge(w => w._WriteString("{\"units\":\"mm\"}")).Query("panel", "settings", "{}");
 
         Assert.Equal("{\"units\":\"mm\"}", answer);
         var args = Single("Query");
-        Assert.Equal(new[] { "settings", "{}" }, new[] { args._ReadString(), args._ReadString() });
+        Assert.Equal(new[] { "panel", "settings", "{}" }, new[] { args._ReadString(), args._ReadString(), args._ReadString() });
     }
 
     [Fact]

@@ -177,9 +177,8 @@ namespace Autodesk.InvPrompter
                         Add(child as XElement);
                         break;
                     case XmlNodeType.Text:
-                        // For text nodes, ToString gives the XML-escaped form, so an entity such
-                        // as &amp; appears escaped in the output.
-                        Add(child.ToString());
+                        // The text's value, with entities such as &amp; read back to their characters.
+                        Add(((XText)child).Value);
                         break;
                 }
             }
@@ -197,7 +196,7 @@ namespace Autodesk.InvPrompter
                         Add(child as XElement);
                         break;
                     case XmlNodeType.Text:
-                        Add(child.ToString());
+                        Add(((XText)child).Value);
                         break;
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 
@@ -130,9 +131,9 @@ namespace Autodesk.Inventor.WebBrowser
 
 		public void UnregisterDynamicHostObject(string jsBindingName = "hostObject")
 		{
-			if (!RegisteredHostBindings.ContainsKey(jsBindingName)) { return; }
+			object registered;
+			if (!RegisteredHostBindings.TryRemove(jsBindingName, out registered)) { return; }
 
-			RegisteredHostBindings.Remove(jsBindingName);
 			Browser?.JavascriptObjectRepository?.UnRegister(jsBindingName);
 		}
 	#endregion Bind .NET objects to Javascript
@@ -162,9 +163,11 @@ namespace Autodesk.Inventor.WebBrowser
 						Browser.JavascriptObjectRepository.ResolveObject +=
 							(sender, e) =>
 							{
-								if (RegisteredHostBindings.ContainsKey(e.ObjectName))
+								// Read on a CEF thread while the UI thread may register or unregister.
+								object registered;
+								if (RegisteredHostBindings.TryGetValue(e.ObjectName, out registered))
 								{
-									e.ObjectRepository.Register(e.ObjectName, RegisteredHostBindings[e.ObjectName], true);
+									e.ObjectRepository.Register(e.ObjectName, registered, true);
 								}
 							};
 
@@ -227,7 +230,7 @@ namespace Autodesk.Inventor.WebBrowser
 					}));
 		}
 
-    private Dictionary<string, object> RegisteredHostBindings { get; set; }
+    private ConcurrentDictionary<string, object> RegisteredHostBindings { get; set; }
 		private EventsHostObject DefaultHostObject { get; set; }
 
   
@@ -309,6 +312,7 @@ namespace Autodesk.Inventor.WebBrowser
 			if (IsDisposed) { handler = null; }
 
 			m_requestEventsHandler = handler;
+			if (null == RequestHandler) { return; }
 			RequestHandler.RequestEvents = m_requestEventsHandler;
 		}
 
@@ -584,7 +588,7 @@ namespace Autodesk.Inventor.WebBrowser
 			InitializeComponent();
 			Environment.Initialize();
 
-			RegisteredHostBindings = new Dictionary<string, object>();
+			RegisteredHostBindings = new ConcurrentDictionary<string, object>();
 			DefaultHostObject = new EventsHostObject(Dispatcher);
 
 			RequestHandler = new InvRequestHandler
@@ -598,7 +602,9 @@ namespace Autodesk.Inventor.WebBrowser
 
 		protected virtual void Dispose(bool disposing)
 		{
-			if (!IsDisposed)
+			// The finalizer (disposing false) runs on its own thread, where the WPF and CEF objects
+			// can't be touched, so it leaves them alone.
+			if (!IsDisposed && disposing)
 			{
 				// Set first, so the Register*Handler calls in Cleanup see the control as disposed
 				// and detach every handler, and so OnHwndSourceDisposed cannot re-enter.
@@ -668,22 +674,22 @@ namespace Autodesk.Inventor.WebBrowser
 		public string Address { get { return ((null == Browser) || (IsDisposed)) ? string.Empty : Browser.Address; } }
 
 		/// <summary>
-		/// With no browser this returns an empty Frame, whereas GetFrame returns null.
+		/// With no initialized browser this returns an empty Frame, whereas GetFrame returns null.
 		/// </summary>
-		public IFrame MainFrame { get { return ((null == Browser) || (IsDisposed)) ? new Frame() : new Frame(this, Browser.GetBrowser().MainFrame); } }
+		public IFrame MainFrame { get { return (!IsBrowserInitialized) ? new Frame() : new Frame(this, Browser.GetBrowser().MainFrame); } }
 
 		/// <summary>
-		/// -1 means there is no browser or the control is disposed.
+		/// -1 means there is no initialized browser or the control is disposed.
 		/// </summary>
-		public int Identifier { get { return ((null == Browser) || (IsDisposed)) ? -1 : Browser.GetBrowser().Identifier; } }
+		public int Identifier { get { return (!IsBrowserInitialized) ? -1 : Browser.GetBrowser().Identifier; } }
 
-		public bool IsLoading { get { return (null != Browser) && (!IsDisposed) && Browser.GetBrowser().IsLoading; } }
+		public bool IsLoading { get { return IsBrowserInitialized && Browser.GetBrowser().IsLoading; } }
 
-		public IFrame FocusedFrame { get { return ((null == Browser) || (IsDisposed)) ? new Frame() : new Frame(this, Browser.GetBrowser().FocusedFrame); } }
+		public IFrame FocusedFrame { get { return (!IsBrowserInitialized) ? new Frame() : new Frame(this, Browser.GetBrowser().FocusedFrame); } }
 		
-		public bool CanGoForward { get { return (null != Browser) && (!IsDisposed) && Browser.GetBrowser().CanGoForward; } }
+		public bool CanGoForward { get { return IsBrowserInitialized && Browser.GetBrowser().CanGoForward; } }
 		
-		public bool CanGoBack { get { return (null != Browser) && (!IsDisposed) && Browser.GetBrowser().CanGoBack; } }
+		public bool CanGoBack { get { return IsBrowserInitialized && Browser.GetBrowser().CanGoBack; } }
 
 		public void CloseBrowser(bool forceClose)
 		{
@@ -699,20 +705,21 @@ namespace Autodesk.Inventor.WebBrowser
 			browser.CloseBrowser(forceClose);
 		}
 
-		public IFrame GetFrame(long identifier) { return (null == Browser) ? null : (IsDisposed ? null : new Frame(this, Browser.GetBrowser().GetFrame(identifier))); }
+		public IFrame GetFrame(long identifier) { return (!IsBrowserInitialized) ? null : new Frame(this, Browser.GetBrowser().GetFrame(identifier)); }
 
-		public IFrame GetFrame(string name) { return (null == Browser) ? null : (IsDisposed ? null : new Frame(this, Browser.GetBrowser().GetFrame(name))); }
+		public IFrame GetFrame(string name) { return (!IsBrowserInitialized) ? null : new Frame(this, Browser.GetBrowser().GetFrame(name)); }
 
-		public int GetFrameCount() { return (null == Browser) ? 0 : (IsDisposed ? 0 : Browser.GetBrowser().GetFrameCount()); }
+		public int GetFrameCount() { return (!IsBrowserInitialized) ? 0 : Browser.GetBrowser().GetFrameCount(); }
 
-		public List<long> GetFrameIdentifiers() { return (null == Browser) ? new List<long>() : (IsDisposed ? new List<long>() : Browser.GetBrowser().GetFrameIdentifiers()); }
+		public List<long> GetFrameIdentifiers() { return (!IsBrowserInitialized) ? new List<long>() : Browser.GetBrowser().GetFrameIdentifiers(); }
 
-		public List<string> GetFrameNames() { return (null == Browser) ? new List<string>() : (IsDisposed ? new List<string>() : Browser.GetBrowser().GetFrameNames()); }
+		public List<string> GetFrameNames() { return (!IsBrowserInitialized) ? new List<string>() : Browser.GetBrowser().GetFrameNames(); }
 
 		public void GoBack()
 		{
 			if (null == Browser) { return; }
 			if (IsDisposed) { return; }
+			if (!Browser.IsBrowserInitialized) { return; }
 
 			Browser.GetBrowser().GoBack();
 		}
@@ -721,6 +728,7 @@ namespace Autodesk.Inventor.WebBrowser
 		{
 			if (null == Browser) { return; }
 			if (IsDisposed) { return; }
+			if (!Browser.IsBrowserInitialized) { return; }
 
 			Browser.GetBrowser().GoForward();
 		}
@@ -729,6 +737,7 @@ namespace Autodesk.Inventor.WebBrowser
 		{
 			if (null == Browser) { return; }
 			if (IsDisposed) { return; }
+			if (!Browser.IsBrowserInitialized) { return; }
 
 			Browser.GetBrowser().Reload(ignoreCache);
 		}
@@ -736,6 +745,7 @@ namespace Autodesk.Inventor.WebBrowser
 		{
 			if (null == Browser) { return; }
 			if (IsDisposed) { return; }
+			if (!Browser.IsBrowserInitialized) { return; }
 
 			Browser.GetBrowser().StopLoad();
 		}

@@ -40,7 +40,7 @@ namespace Autodesk.Inventor.WebBrowser
         /// This method is used as callback updating the address of the page on which the control is located.
         /// </summary>
         /// <param name="newAddress"></param>
-        public void OnBrowserAddressChanged(string newAddress)
+        public virtual void OnBrowserAddressChanged(string newAddress)
         {
         }
 
@@ -67,7 +67,7 @@ namespace Autodesk.Inventor.WebBrowser
         /// <param name="browser">the web browser control.</param>
         /// <param name="frame">the frame object.</param>
         /// <param name="transition">the load source.</param>
-        public void OnFrameLoadStart(IWebBrowser browser, IFrame frame, IFrameLoadTransition transition)
+        public virtual void OnFrameLoadStart(IWebBrowser browser, IFrame frame, IFrameLoadTransition transition)
         {
         }
 

@@ -177,11 +177,11 @@ namespace Autodesk.Inventor.WebBrowserBridge
             _SendMessage(nameof(Command), key, commandName, json);
         }
 
-        public string Query(string queryName, string json)
+        public string Query(string key, string queryName, string json)
         {
             // This blocks until the host answers; the reply string is the query result that goes
             // back to the page.
-            return _SendMessage(nameof(Query), queryName, json)._ReadString();
+            return _SendMessage(nameof(Query), key, queryName, json)._ReadString();
         }
 
         public void TitleChanged(string key, string title)

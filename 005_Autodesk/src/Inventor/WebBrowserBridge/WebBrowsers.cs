@@ -220,7 +220,7 @@ namespace Autodesk.Inventor.WebBrowserBridge
             /// <returns></returns>
             public string OnQueryCall(string name, string jsonParameters)
             {
-                return InvWebBrowserNativeBridge.Term.Query(name, jsonParameters);
+                return InvWebBrowserNativeBridge.Term.Query(m_key, name, jsonParameters);
             }
 
             /// <summary>
