@@ -71,8 +71,9 @@ namespace Autodesk.Inventor.InvPopupTol
             private void Create(string hyperlink)
             {
                 PopupTol popup = new PopupTol();
+                // The handle is made before the modal loop, so it is known while the popup shows.
+                this.windowHandle = new WindowInteropHelper(popup).EnsureHandle();
                 popup.ShowDialog();
-                this.windowHandle = new WindowInteropHelper(popup).Handle;
             }
 
             public bool VideoDialog()
