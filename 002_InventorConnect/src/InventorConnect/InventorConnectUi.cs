@@ -85,11 +85,11 @@ namespace InventorConnect
                     {
                         mainPanel.HideCollaborationWebView();
                         // The panel is hidden here, so the effect is reset to Normal.
-                        EntryButton.x.SetDynamicEffectAsyc(EDynamicEffect.Normal);
+                        EntryButton.Instance.SetDynamicEffectAsyc(EDynamicEffect.Normal);
                     }
                 }
 
-                EntryButton.x.SetVisibilityAsyc(Visibility.Hidden);
+                EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
 
                 InventorConnectWebDialog collaborationDialog = _addInServer.GetCollaborationDialog();
                 if (collaborationDialog != null)
@@ -105,7 +105,7 @@ namespace InventorConnect
             }
             else
             {
-                EntryButton.x.SetVisibilityAsyc(Visibility.Visible);
+                EntryButton.Instance.SetVisibilityAsyc(Visibility.Visible);
             }
 
             _btnDef.Pressed = !_btnDef.Pressed;
@@ -122,7 +122,7 @@ namespace InventorConnect
 
             if (ret)
             {
-                EntryButton.x.Clicked += EntryButton_Clicked;
+                EntryButton.Instance.Clicked += EntryButton_Clicked;
 
                 AddUserInterfaceCheckBox();
 
@@ -134,9 +134,9 @@ namespace InventorConnect
 
         private void _UninitializeEntryButton()
         {
-            if (EntryButton.x != null)
+            if (EntryButton.Instance != null)
             {
-                EntryButton.x.Clicked -= EntryButton_Clicked;
+                EntryButton.Instance.Clicked -= EntryButton_Clicked;
                 EntryButton.Uninitialize();
                 RemoveUserInterfaceCheckBox();
 
@@ -146,10 +146,10 @@ namespace InventorConnect
 
         public void Deactivate()
         {
-            // Hides first, because after uninitializing EntryButton.x is null and the window can
+            // Hides first, because after uninitializing EntryButton.Instance is null and the window can
             // no longer be reached.
-            if (EntryButton.x != null)
-                EntryButton.x.SetVisibilityAsyc(Visibility.Hidden);
+            if (EntryButton.Instance != null)
+                EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
             _UninitializeEntryButton();
         }
 
@@ -168,17 +168,17 @@ namespace InventorConnect
                         {
                             if (mainPanel.IsInventorPanelVisible())
                             {
-                                EntryButton.x.SetDynamicEffectAsyc(EDynamicEffect.Normal);
+                                EntryButton.Instance.SetDynamicEffectAsyc(EDynamicEffect.Normal);
                             }
                             else
                             {
-                                EntryButton.x.SetDynamicEffectAsyc(EDynamicEffect.NewEvent);
+                                EntryButton.Instance.SetDynamicEffectAsyc(EDynamicEffect.NewEvent);
                             }
                         }
                     }
                 }
                 else
-                    EntryButton.x.SetDynamicEffectAsyc(de);
+                    EntryButton.Instance.SetDynamicEffectAsyc(de);
             }
             catch
             {
@@ -208,8 +208,8 @@ namespace InventorConnect
                         }
                         if (isShared || lws.IsIn3DPrintPreviewMode())
                         {
-                            EntryButton.x.SetDynamicEffectAsyc(EDynamicEffect.Normal);
-                            EntryButton.x.SetVisibilityAsyc(Visibility.Hidden);
+                            EntryButton.Instance.SetDynamicEffectAsyc(EDynamicEffect.Normal);
+                            EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
                             // Stopping the timer stops fade updates while the button is hidden.
                             _timer.Stop();
                         }
@@ -221,12 +221,12 @@ namespace InventorConnect
                                 Inventor.View activeView = invApp.ActiveView;
                                 if (activeView != null)
                                 {
-                                    EntryButton.x.SetVisibilityAsyc(Visibility.Visible);
+                                    EntryButton.Instance.SetVisibilityAsyc(Visibility.Visible);
                                     _timer.Start();
                                 }
                                 else
                                 {
-                                    EntryButton.x.SetVisibilityAsyc(Visibility.Hidden);
+                                    EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
                                     _timer.Stop();
                                 }
                             }
@@ -286,12 +286,12 @@ namespace InventorConnect
                     DPI.Unscale(ref left_local, ref top_local);
 
                     // The first positioned call creates the button at this spot.
-                    if (EntryButton.x == null)
+                    if (EntryButton.Instance == null)
                         _InitializeEntryButton(invApp, top_local, left_local);
                     else
                     {
-                        EntryButton.x.Left = left_local;
-                        EntryButton.x.Top = top_local;
+                        EntryButton.Instance.Left = left_local;
+                        EntryButton.Instance.Top = top_local;
                     }
                 }
                 // Runs even without an active view, in which case it hides the button.
@@ -299,14 +299,14 @@ namespace InventorConnect
             }
             else
             {
-                if (EntryButton.x != null)
-                    EntryButton.x.SetVisibilityAsyc(Visibility.Hidden);
+                if (EntryButton.Instance != null)
+                    EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
             }
         }
 
         public void UpdateEntryButtonTransparency(object source, System.Timers.ElapsedEventArgs e)
         {
-            if (EntryButton.x != null)
+            if (EntryButton.Instance != null)
             {
                 DPI.CurPOINT cursorPt;
                 DPI.GetCursorPos(out cursorPt);
@@ -320,12 +320,12 @@ namespace InventorConnect
                 double windowPosy = _entrybuttonCenterPosy + _badgeDiameter/2 + _yPadding;
                 if (x > windowPosx || y > windowPosy)
                 {
-                    EntryButton.x.SetTransparencyAsyc(_defOpacicy);
+                    EntryButton.Instance.SetTransparencyAsyc(_defOpacicy);
                     return;
                 }
 
-                double dX = (double)(x - _entrybuttonCenterPosx);
-                double dY = (double)(y - _entrybuttonCenterPosy);
+                double dX = x - _entrybuttonCenterPosx;
+                double dY = y - _entrybuttonCenterPosy;
                 // This is the distance minus 75, the badge radius plus one diameter. For example,
                 // a distance of 75 gives 1.0, 225 gives 0.5, and anything farther stays at the 0.5
                 // floor.
@@ -336,11 +336,11 @@ namespace InventorConnect
                     if (newVal < _defOpacicy)
                         newVal = _defOpacicy;
 
-                    EntryButton.x.SetTransparencyAsyc(newVal);
+                    EntryButton.Instance.SetTransparencyAsyc(newVal);
                     return;
                 }
 
-                EntryButton.x.SetTransparencyAsyc(_defOpacicy);
+                EntryButton.Instance.SetTransparencyAsyc(_defOpacicy);
             }
         }
 

@@ -137,27 +137,27 @@ namespace Autodesk.Inventor.Connect.EntryButton
     /// </summary>
     static public bool Initialize(global::Inventor.Application inventorApplication, double top, double left)
     {
-      if (_x == null)
-        _x = new EntryButtonImpl(inventorApplication, top, left);
-      return _x != null;
+      if (_instance == null)
+        _instance = new EntryButtonImpl(inventorApplication, top, left);
+      return _instance != null;
     }
 
     /// <summary>
-    /// Only drops the reference. Deactivate hides the window first, because afterwards x is null.
+    /// Only drops the reference. Deactivate hides the window first, because afterwards Instance is null.
     /// </summary>
     static public void Uninitialize()
     {
-      _x = null;
+      _instance = null;
     }
 
-    static public IEntryButton x
+    static public IEntryButton Instance
     {
       get
       {
-        return _x;
+        return _instance;
       }
     }
 
-    static private IEntryButton _x = null;
+    static private IEntryButton _instance = null;
   }
 }

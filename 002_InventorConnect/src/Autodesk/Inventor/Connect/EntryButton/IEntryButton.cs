@@ -4,7 +4,7 @@ using System.Windows;
 namespace Autodesk.Inventor.Connect.EntryButton
 {
     /// <summary>
-    /// The floating entry button as the add-in sees it (EntryButton.x). The Async setters may be
+    /// The floating entry button as the add-in sees it (EntryButton.Instance). The Async setters may be
     /// called from any thread.
     /// </summary>
     public interface IEntryButton
