@@ -149,7 +149,7 @@ namespace InventorConnect
                             {
                                 switch (eventData.LwsEvent)
                                 {
-                                    case "plugin-exists":
+                                    case ICEvents.PluginExists:
                                         {
                                             PluginExistsPacket data = null;
                                             try
@@ -164,7 +164,7 @@ namespace InventorConnect
                                             ReceivedPluginExists(data.LwsData);
                                             break;
                                         }
-                                    case "heartbeat":
+                                    case ICEvents.HeartBeat:
                                         LwsPacket packet_HeartBeat = null;
                                         try
                                         {
@@ -178,7 +178,7 @@ namespace InventorConnect
                                         ReceivedHeartBeat(packet_HeartBeat.LwsData);
                                         break;
 
-                                    case "show-dialog":
+                                    case ICEvents.ShowDialog:
                                         LwsPacket packet_ShowDialog = null;
                                         try
                                         {
@@ -192,7 +192,7 @@ namespace InventorConnect
                                         ReceivedShowDialog(packet_ShowDialog.LwsData);
                                         break;
 
-                                    case "connect-launch-help":
+                                    case ICEvents.ShowHelp:
                                         try
                                         {
                                             HelpPacket p = JsonParser.Parse<HelpPacket>(e.Data);
@@ -204,7 +204,7 @@ namespace InventorConnect
                                         }
                                         break;
 
-                                    case "ret-design-share":
+                                    case ICEvents.ShowPanel:
                                         // Response from server telling us that a design share does exist
                                         LwsPacket packet_DesignShare = null;
                                         try
@@ -219,7 +219,7 @@ namespace InventorConnect
                                         ReceivedShowPanel(packet_DesignShare.LwsData);
                                         break;
 
-                                    case "preview-design-share":
+                                    case ICEvents.PreviewDesignShare:
                                         StartCollaborationPacket collDataPacket_Preview = null;
                                         try
                                         {
@@ -233,15 +233,15 @@ namespace InventorConnect
                                         ReceivedPreviewDesignShare(collDataPacket_Preview.Data);
                                         break;
 
-                                    case "close-dialog":
+                                    case ICEvents.CloseDialog:
                                         ReceivedCloseDialog();
                                         break;
 
-                                    case "hide-panel":
+                                    case ICEvents.HidePanel:
                                         ReceivedHidePanel();
                                         break;
 
-                                    case "internal-browser":
+                                    case ICEvents.InternalBrowser:
                                         InternalBrowserPacket internalBrowserPacket = null;
                                         try
                                         {
@@ -255,11 +255,11 @@ namespace InventorConnect
                                         ReceivedInternalBrowser(internalBrowserPacket.LwsData);
                                         break;
                                         
-                                    case "new-events-occurred":
+                                    case ICEvents.NewEventsOccurred:
                                         ReceivedNewEventsOccured();
                                         break;
 
-                                    case "delete-collaboration-file":
+                                    case ICEvents.DeleteCollaborationFile:
                                         LwsPacket packet_DeleteFile = null;
                                         try
                                         {
@@ -273,7 +273,7 @@ namespace InventorConnect
                                         ReceivedDeleteCollaborationFile(packet_DeleteFile.LwsData);
                                         break;
 
-                                    case "init-collaboration":
+                                    case ICEvents.StartCollaboration:
                                         StartCollaborationPacket collDataPacket_Start = null;
                                         try
                                         {
@@ -287,7 +287,7 @@ namespace InventorConnect
                                         ReceivedStartCollaboration(collDataPacket_Start.Data);
                                         break;
                                         
-                                    case "sign-url-request":
+                                    case ICEvents.SignUrlRequest:
                                         SignUrlRequestPacket packet_SignUrl = null;
                                         try
                                         {
@@ -301,7 +301,7 @@ namespace InventorConnect
                                         ReceivedSignUrlRequest(packet_SignUrl);
                                         break;
 
-                                    case "sign-browser-url":
+                                    case ICEvents.SignBrowserUrlRequest:
                                         SignBrowserUrlRequestPacket packet_SignBrowserUrlRequest = null;
                                         try
                                         {
@@ -315,7 +315,7 @@ namespace InventorConnect
                                         ReceiveSignBrowserUrlRequest(packet_SignBrowserUrlRequest);
                                         break;
                                         
-                                    case "do-signin":
+                                    case ICEvents.DoSignIn:
                                         ReceivedDoSignIn();
                                         break;
 
@@ -351,14 +351,14 @@ namespace InventorConnect
             {
                 if (_isDisconnected)
                 {
-                    Init("ws://localhost:" + ServerData.SocketPort);
+                    Init(ServerData.ServerIp + ServerData.SocketPort);
                     ConnectEvent(false);
 
                     // Check if we need to retry a default port value
                     if (_isDisconnected && !ServerData.IsDefaultSocketPort())
                     {
                         ServerData.SetAsDefaultSocketPort();
-                        Init("ws://localhost:" + ServerData.SocketPort);
+                        Init(ServerData.ServerIp + ServerData.SocketPort);
                         ConnectEvent(false);
                     }
                     if (!_isDisconnected)
@@ -589,7 +589,7 @@ namespace InventorConnect
                         SignedUrl = (signUrlPacket.Data.Url + signedData)
                     };
                     var packet = new SignedUrlPacket {
-                        LwsEvent = "sign-url-request",
+                        LwsEvent = ICEvents.SignUrlRequest,
                         LwsData = data
                     };
 
@@ -815,11 +815,11 @@ namespace InventorConnect
                 string strProcessId = currentProcess.Id.ToString();
                 string[] channels = { strProcessId };
                 var data = new AnnounceData {
-                    Room = "inv-connect",
+                    Room = ServerData.ServerRoom,
                     Channels = channels
                 };
                 var packet = new AnnouncePacket {
-                    LwsEvent = "announce",
+                    LwsEvent = ServerEvents.Announce,
                     LwsData = data
                 };
 
@@ -890,7 +890,7 @@ namespace InventorConnect
                 string formattedDate = DateTime.Today.ToLocalTime().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 
                 LwsPacket packet = new LwsPacket {
-                    LwsEvent = "heartbeat",
+                    LwsEvent = ServerEvents.Ping,
                     LwsData = formattedDate
                 };
 
@@ -956,7 +956,7 @@ namespace InventorConnect
                     Found = false
                 };
                 var packet = new PluginExistsPacket {
-                    LwsEvent = "plugin-exists",
+                    LwsEvent = ICEvents.PluginExists,
                     LwsData = data
                 };
 
@@ -968,7 +968,7 @@ namespace InventorConnect
             }
         }
 
-        private static void MySuccess(bool wasSent)
+        private static void OnSendCompleted(bool wasSent)
         {
         }
 
@@ -1003,7 +1003,7 @@ namespace InventorConnect
                     string eventString = JsonParser.Stringify(jsonPacket);
                     if (isAsync)
                     {
-                        _webSocket.SendAsync(eventString, MySuccess);
+                        _webSocket.SendAsync(eventString, OnSendCompleted);
                     }
                     else
                     {
@@ -1085,10 +1085,10 @@ namespace InventorConnect
                         Type type = typeof(ValidCollaborationEnvironments);
                         System.Reflection.FieldInfo[] fieldinfos = type.GetFields();
 
-                        ValidCollaborationEnvironments envObject20 = new ValidCollaborationEnvironments();
+                        ValidCollaborationEnvironments validEnvironments = new ValidCollaborationEnvironments();
                         foreach (System.Reflection.FieldInfo fi in fieldinfos)
                         {
-                            Object val = fi.GetValue(envObject20);
+                            Object val = fi.GetValue(validEnvironments);
                             string titleValue = val.ToString();
 
                             if (titleValue == strInternalName)
@@ -1192,7 +1192,7 @@ namespace InventorConnect
                         if (doc != null)
                         {
                             int disabledTypes = (int)doc.DisabledCommandTypes;
-                            if ((int)disabledTypes == 63)
+                            if (disabledTypes == 63)
                             {
                                 isIn3DPrintPreviewEnv = true;
                             }
