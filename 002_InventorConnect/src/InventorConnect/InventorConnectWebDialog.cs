@@ -244,17 +244,17 @@ namespace InventorConnect
             {
                 if (_sessionId != null && InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile.ContainsKey(_sessionId))
                 {
-                    InventorConnectCollaborationFile fle = InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile[_sessionId];
-                    if (fle != null)
+                    InventorConnectCollaborationFile collaborationFile = InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile[_sessionId];
+                    if (collaborationFile != null)
                     {
-                        if (Directory.Exists(fle.GetFullPathOfSvfDataDirectory()))
+                        if (Directory.Exists(collaborationFile.GetFullPathOfSvfDataDirectory()))
                         {
-                            Directory.Delete(fle.GetFullPathOfSvfDataDirectory(), true);
+                            Directory.Delete(collaborationFile.GetFullPathOfSvfDataDirectory(), true);
                         }
 
-                        if (File.Exists(fle.GetFullPathOfCollaborationFile()))
+                        if (File.Exists(collaborationFile.GetFullPathOfCollaborationFile()))
                         {
-                            File.Delete(fle.GetFullPathOfCollaborationFile());
+                            File.Delete(collaborationFile.GetFullPathOfCollaborationFile());
                         }
                         InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile.Remove(_sessionId);
                     }
@@ -279,20 +279,20 @@ namespace InventorConnect
         {
             try
             {
-                foreach (InventorConnectCollaborationFile fle in InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile.Values)
+                foreach (InventorConnectCollaborationFile collaborationFile in InventorConnectCollaborationFile.MapSessionIdAndCollaborationFile.Values)
                 {
-                    if (fle != null)
+                    if (collaborationFile != null)
                     {
                         try
                         {
-                            if (Directory.Exists(fle.GetFullPathOfSvfDataDirectory()))
+                            if (Directory.Exists(collaborationFile.GetFullPathOfSvfDataDirectory()))
                             {
-                                Directory.Delete(fle.GetFullPathOfSvfDataDirectory(), true);
+                                Directory.Delete(collaborationFile.GetFullPathOfSvfDataDirectory(), true);
                             }
 
-                            if (File.Exists(fle.GetFullPathOfCollaborationFile()))
+                            if (File.Exists(collaborationFile.GetFullPathOfCollaborationFile()))
                             {
-                                File.Delete(fle.GetFullPathOfCollaborationFile());
+                                File.Delete(collaborationFile.GetFullPathOfCollaborationFile());
                             }
                         }
                         catch (Exception ex)
