@@ -5,7 +5,7 @@ namespace Autodesk.Inventor.InvPopupTol
         public static bool Initialize()
         {
             // The constructor registers the factory, so the instance need not be kept.
-            PopupTol.CommTermFactory commTermFactory = new PopupTol.CommTermFactory();
+            new PopupTol.CommTermFactory();
             return true;
         }
     }

@@ -19,7 +19,7 @@ namespace Autodesk.Inventor.InvPopupTol
         /// </summary>
         internal static PopupTol.CommTerm Term { get; set; }
 
-        private bool screen = false;
+        private bool videoDialogOpened = false;
         public ImageSource Source { get; set; }
         string appPath = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
 
@@ -51,9 +51,9 @@ namespace Autodesk.Inventor.InvPopupTol
         {
             // Once the host answers true, later clicks send no further request; a false answer
             // lets the next click ask again.
-            if (screen == false)
+            if (videoDialogOpened == false)
             {
-                screen = Term.VideoDialog();
+                videoDialogOpened = Term.VideoDialog();
             }
         }
 
