@@ -39,9 +39,9 @@ public class AddInTests
         return "{\"http\":\"" + http + "\",\"socket\":\"" + socket + "\"}";
     }
 
-    // Job 1, refused: the subscription check (not enabled in the stand-in) hides the add-in at once.
+    // Refused: the subscription check (not enabled in the stand-in) hides the add-in at once.
     [Fact]
-    public void Job1_SubscriptionNotEnabled_AddInHiddenAndNothingStarted()
+    public void SubscriptionNotEnabled_AddInHiddenAndNothingStarted()
     {
         Inventor.Application app = new Inventor.Application();
         InventorConnectAddInServer server = new InventorConnectAddInServer();
@@ -56,9 +56,9 @@ public class AddInTests
         Assert.False(((TranslatorAddIn)app.ApplicationAddIns.get_ItemById(TranslatorAddIn.SvfClassIdString)).Hidden);
     }
 
-    // Job 1 with the subscription enabled and no socket server on either port: hidden too.
+    // With the subscription enabled and no socket server on either port: hidden too.
     [Fact]
-    public void Job1_NoSocketServer_AddInHidden()
+    public void NoSocketServer_AddInHidden()
     {
         string http = FreePort();
         string[] results = ActivateInFreshDomain(PortsJson(http, FreePort()));
@@ -105,10 +105,10 @@ public class AddInTests
         }
     }
 
-    // Job 12: the panel's dock state and rectangle, the dialog rectangles and the button's
+    // The panel's dock state and rectangle, the dialog rectangles and the button's
     // visibility are written to the per-version settings file and read back by a new object.
     [Fact]
-    public void Job12_SettingsWritten_ReadBackByNewConfiguration()
+    public void SettingsWritten_ReadBackByNewConfiguration()
     {
         Inventor.Application app = new Inventor.Application();
         InventorConnectAddInServer server = new InventorConnectAddInServer();

@@ -14,7 +14,7 @@ using Inventor;
 using InventorConnect;
 using Xunit;
 
-// The add-in's page jobs (PLAN.md jobs 1 to 15) end to end: the host stand-in (stubs/Inventor) with
+// The add-in's page events end to end: the host stand-in (stubs/Inventor) with
 // InventorConnectAddInServer activated in it, the socket server stand-in (stubs/Companion) on
 // loopback at the port of ports.json, and a page client in the add-in's room. The store
 // (/Autodesk/.desktop-connect/) and the settings file are global, so these run in the store's
@@ -25,7 +25,7 @@ using Xunit;
 // (TypeInitializationException). On a socket thread that failure ends in the socket package's log
 // (written to the console, which the tests read); that one failure is named where it is expected.
 [Collection("InventorConnect store")]
-public class SocketJobsTests : IDisposable
+public class SocketEventsTests : IDisposable
 {
     private const string Plugin = "invconnect-plugin";
     private const string Bracket = "/designs/bracket.ipt";
@@ -51,7 +51,7 @@ public class SocketJobsTests : IDisposable
     private InventorConnectAddInServer _addIn;
     private ApplicationAddIn _listed;
 
-    public SocketJobsTests()
+    public SocketEventsTests()
     {
         Console.SetOut(TextWriter.Synchronized(_log));
     }
@@ -212,10 +212,10 @@ public class SocketJobsTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(Exports, "LMV", sessionId)));
     }
 
-    // Job 1, connected: announce (room and process channel), heartbeat and plugin-exists reach the
+    // Connected: announce (room and process channel), heartbeat and plugin-exists reach the
     // server; the plugin is served, so the add-in stays listed with its host event handler started.
     [Fact]
-    public void Job1_Connected_AnnouncesAndStaysListed()
+    public void Connected_AnnouncesAndStaysListed()
     {
         Activate(Bracket, Plugin);
 
@@ -224,11 +224,11 @@ public class SocketJobsTests : IDisposable
         Assert.NotNull(_addIn.GetEventHandler());
     }
 
-    // Job 2: the server does not serve the plugin, so the add-in disables itself: its host event
+    // The server does not serve the plugin, so the add-in disables itself: its host event
     // handler stops (a view activation no longer reaches it); the next step, hiding the entry button
     // (WPF), is where it ends here.
     [Fact]
-    public void Job2_PluginNotFound_EmergencyDisable()
+    public void PluginNotFound_EmergencyDisable()
     {
         Activate(Bracket);
 
@@ -239,10 +239,10 @@ public class SocketJobsTests : IDisposable
         Assert.IsType<TypeLoadException>(Record.Exception(() => _addIn.UpdateEntryButtonVisableStatus(false)));
     }
 
-    // Job 3: sign-in, then the collaboration dialog at dialog.html with the query, a 110x110
+    // Sign-in, then the collaboration dialog at dialog.html with the query, a 110x110
     // thumbnail of the active view, and get-design-share sent back.
     [Fact]
-    public void Job3_ShowDialog_SignsInShowsDialogAndThumbnail()
+    public void ShowDialog_SignsInShowsDialogAndThumbnail()
     {
         Activate(Bracket, Plugin);
 
@@ -258,10 +258,10 @@ public class SocketJobsTests : IDisposable
             Assert.Equal(new Size(110, 110), thumbnail.Size);
     }
 
-    // Job 4: the document is exported through the host's SVF translator into the store, and
+    // The document is exported through the host's SVF translator into the store, and
     // svf-translation-started and finish-init-collaboration (with the file) are sent.
     [Fact]
-    public void Job4_InitCollaboration_ExportsAndReports()
+    public void InitCollaboration_ExportsAndReports()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
@@ -277,9 +277,9 @@ public class SocketJobsTests : IDisposable
         Assert.Null(Dialog("InventorConnectWebDialog"));
     }
 
-    // Job 5: exported, then the preview dialog shows viewer3d.html with the first .svf found.
+    // Exported, then the preview dialog shows viewer3d.html with the first .svf found.
     [Fact]
-    public void Job5_PreviewDesignShare_ShowsViewerOfSvf()
+    public void PreviewDesignShare_ShowsViewerOfSvf()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
@@ -293,9 +293,9 @@ public class SocketJobsTests : IDisposable
         Assert.Equal(PluginUrl("viewer3d.html?svf=") + PluginUrl(sessionId + "/output/1/bracket.svf") + "&language=en-US", preview.Url);
     }
 
-    // Job 6: that session's SVF folder, collaboration file and thumbnail are deleted.
+    // That session's SVF folder, collaboration file and thumbnail are deleted.
     [Fact]
-    public void Job6_DeleteCollaborationFile_DeletesSessionFiles()
+    public void DeleteCollaborationFile_DeletesSessionFiles()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
@@ -309,9 +309,9 @@ public class SocketJobsTests : IDisposable
         AssertSessionFilesDeleted(sessionId);
     }
 
-    // Job 7: the external viewer dialog at viewer3D.html?<query>, over the active view.
+    // The external viewer dialog at viewer3D.html?<query>, over the active view.
     [Fact]
-    public void Job7_InternalBrowser_ViewerOverActiveView()
+    public void InternalBrowser_ViewerOverActiveView()
     {
         Activate(Bracket, Plugin);
 
@@ -324,10 +324,10 @@ public class SocketJobsTests : IDisposable
         Assert.Equal(new[] { 50, 50, 800, 1200 }, new[] { viewer.Left, viewer.Top, viewer.Height, viewer.Width });
     }
 
-    // Job 8: auth status sent; the docked panel made once and shown at panel.html (then the entry
+    // Auth status sent; the docked panel made once and shown at panel.html (then the entry
     // button, WPF); hide-panel hides it, close-dialog closes the dialog.
     [Fact]
-    public void Job8_RetDesignShare_PanelShownOnce_HideAndClose()
+    public void RetDesignShare_PanelShownOnce_HideAndClose()
     {
         Activate(Bracket, Plugin);
 
@@ -352,11 +352,11 @@ public class SocketJobsTests : IDisposable
         Assert.Null(Dialog("InventorConnectWebDialog"));
     }
 
-    // Job 9: a page's request is signed and sent back; a browser URL is signed and opened (Mono here
+    // A page's request is signed and sent back; a browser URL is signed and opened (Mono here
     // has no handler for URLs, so the open fails into the handler's message box); do-signin signs
     // in through the host and sends the auth status.
     [Fact]
-    public void Job9_SignUrlSignBrowserUrlDoSignIn()
+    public void SignUrlSignBrowserUrlDoSignIn()
     {
         Activate(Bracket, Plugin);
         new Autodesk.WebServicesUI.CWebServicesUIManager().Logout();
@@ -372,9 +372,9 @@ public class SocketJobsTests : IDisposable
         Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceiveSignBrowserUrlRequest"));
     }
 
-    // Job 10: the help topic is shown through the host's help manager.
+    // The help topic is shown through the host's help manager.
     [Fact]
-    public void Job10_ConnectLaunchHelp_ShowsTopic()
+    public void ConnectLaunchHelp_ShowsTopic()
     {
         Activate(Bracket, Plugin);
 
@@ -384,10 +384,10 @@ public class SocketJobsTests : IDisposable
         Assert.Equal(new KeyValuePair<string, string>("ADMAPI_20_2.chm", "GUID-SHARE"), Assert.Single(_app.HelpManager.TopicsShown));
     }
 
-    // Job 13, document closed: the shared document is no longer exported; the path goes to the
+    // Document closed: the shared document is no longer exported; the path goes to the
     // document-not-open message instead.
     [Fact]
-    public void Job13_SharedDocumentClosed_NotExported()
+    public void SharedDocumentClosed_NotExported()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
@@ -401,10 +401,10 @@ public class SocketJobsTests : IDisposable
         Assert.Equal(1, LoggedMessageBoxes("InventorConnectLwsCommunicator.ReceivedStartCollaboration"));
     }
 
-    // Job 13, the user closes the collaboration dialog: its rectangle is saved and the session's
+    // The user closes the collaboration dialog: its rectangle is saved and the session's
     // files are deleted.
     [Fact]
-    public void Job13_CollaborationDialogClosed_RectangleSavedFilesDeleted()
+    public void CollaborationDialogClosed_RectangleSavedFilesDeleted()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
@@ -422,11 +422,11 @@ public class SocketJobsTests : IDisposable
         Assert.Null(Dialog("InventorConnectWebDialog"));
     }
 
-    // Job 15: the dialogs are closed, the exported files deleted and the panel's place saved; then
+    // The dialogs are closed, the exported files deleted and the panel's place saved; then
     // hiding the panel reaches the entry button (WPF), so its removal, the handler's stop and the
     // socket's close, which follow, are not run here.
     [Fact]
-    public void Job15_Deactivate_ClosesDialogsDeletesFilesSavesPanel()
+    public void Deactivate_ClosesDialogsDeletesFilesSavesPanel()
     {
         Activate(Bracket, Plugin);
         string sessionId = ShowDialog();
