@@ -216,14 +216,14 @@ namespace Autodesk.Inventor.WebBrowserBridge
 
         public AuthCredentials GetAuthCredentials(string key, string host, string realm, int port, bool isProxy)
         {
-            var output = _SendMessage(nameof(GetAuthCredentials), key, host, realm, port, isProxy);
+            var reply = _SendMessage(nameof(GetAuthCredentials), key, host, realm, port, isProxy);
             // The fields are read in the order the host writes them: the OK flag, then the user,
             // then the password.
             return new AuthCredentials
             {
-                Ok       = output.ReadBoolean(),
-                User     = output._ReadString(),
-                Password = output._ReadString()
+                Ok       = reply.ReadBoolean(),
+                User     = reply._ReadString(),
+                Password = reply._ReadString()
             };
         }
 
