@@ -208,11 +208,11 @@ namespace Autodesk.Inventor.WebBrowser
 			// the sender.
 			if (null == Browser)
 			{
-				ICefSharpBrowser whenInitializedChanged = sender as ICefSharpBrowser;
-				if (null != whenInitializedChanged)
+				ICefSharpBrowser senderBrowser = sender as ICefSharpBrowser;
+				if (null != senderBrowser)
 				{
 					WhenBrowserIsInitializedUrl = string.Empty;
-					whenInitializedChanged.IsInitializedChanged -= OnIsInitializedChanged;
+					senderBrowser.IsInitializedChanged -= OnIsInitializedChanged;
 				}
 				return;
 			}
