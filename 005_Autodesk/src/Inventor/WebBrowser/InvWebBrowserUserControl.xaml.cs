@@ -832,11 +832,11 @@ namespace Autodesk.Inventor.WebBrowser
 					List<string> processedCommandLineArgs = new List<string>();
 					foreach (var commandLineArg in commandLineArgs)
 					{
-						string first = commandLineArg.Trim(dashes);
-						string[] splits = first.Trim(dashes).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+						string argWithoutDashes = commandLineArg.Trim(dashes);
+						string[] splits = argWithoutDashes.Trim(dashes).Split(separators, StringSplitOptions.RemoveEmptyEntries);
 						if ((splits.Length >= 1) && (splits.Length <= 2))
 						{
-							processedCommandLineArgs.Add(string.Format("--{0}", first));
+							processedCommandLineArgs.Add(string.Format("--{0}", argWithoutDashes));
 
 							string key = splits[0];
 							string argValue = (splits.Length > 1) ? splits[1].Trim(doubleQuotes) : string.Empty;
