@@ -144,7 +144,7 @@ namespace Autodesk.InvPrompter
         public static bool Initialize()
         {
             // Building the factory registers it. The instance is not kept.
-            var unused = new PromptPage.CommTermFactory();
+            new PromptPage.CommTermFactory();
             return true;
         }
     }
