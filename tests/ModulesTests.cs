@@ -7,10 +7,10 @@ using Autodesk.Inventor.WebBrowserBridge;
 using Xunit;
 using Cef = CefSharp;
 
-// Parts 004_Autodesk and 005_Autodesk: only what loads without WPF. FlowParser (job 20) and
+// Parts 004_Autodesk and 005_Autodesk: only what loads without WPF. FlowParser and
 // InvWebBrowserUserControl.Environment hold or sit in WPF types and can't load under Mono.
 
-/// <summary>Job 21: the bridge's call-ins reach the host through the channel the host opened.</summary>
+/// <summary>The bridge's call-ins reach the host through the channel the host opened.</summary>
 public class WebBrowserBridgeTests
 {
     /// <summary>The host's end: records each message and answers with the prepared reply.</summary>
@@ -84,7 +84,7 @@ public class WebBrowserBridgeTests
     }
 }
 
-/// <summary>Job 21: the browser's frames and frame loads as the event handlers see them.</summary>
+/// <summary>The browser's frames and frame loads as the event handlers see them.</summary>
 public class WebBrowserFrameTests
 {
     private class CefFrame : Cef.IFrame
