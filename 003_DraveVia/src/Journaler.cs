@@ -384,7 +384,7 @@ namespace DraveVia
             string retValType = null;
             if (method as ConstructorInfo != null)
             {
-                retValString = (string)GetJournalObject(retVal, writer, typeof(DCM2)).ToString();
+                retValString = GetJournalObject(retVal, writer, typeof(DCM2)).ToString();
                 retValType = typeof(DCM2).ToString();
             }
             else if (method as MethodInfo != null)
