@@ -439,8 +439,8 @@ namespace DraveVia
         }
         private void WriteArguments(CallInfo info, XmlWriter xmlWriter, bool entering, params Object[] args)
         {
-            List<object> output = GetJournalObjects(xmlWriter, info, entering, args);
-            int outputIndex = 0;
+            List<object> values = GetJournalObjects(xmlWriter, info, entering, args);
+            int valueIndex = 0;
             xmlWriter.WriteStartElement(((entering) ? "In" : "Out") + "Args");
             xmlWriter.WriteAttributeString("time", DateTime.Now.ToString("o"));  // ISO 8601
             // Out parameters have no value on entry, so they produce an empty ParamN element. This
@@ -451,22 +451,22 @@ namespace DraveVia
                 xmlWriter.WriteAttributeString("type", info.PI[i].ParameterType.FullName);
                 if (!entering || !info.PI[i].IsOut)
                 {
-                    var thisOut = output[outputIndex++];
-                    if (thisOut == null)
+                    var value = values[valueIndex++];
+                    if (value == null)
                     {
                         xmlWriter.WriteValue("null");
                     }
-                    else if (thisOut as IJournible != null)
+                    else if (value as IJournible != null)
                     {
-                        ((IJournible)thisOut).WriteXml(xmlWriter, this);
+                        ((IJournible)value).WriteXml(xmlWriter, this);
                     }
-                    else if (thisOut as double? != null)
+                    else if (value as double? != null)
                     {
-                        xmlWriter.WriteValue(((double)thisOut).ToString("e17"));
+                        xmlWriter.WriteValue(((double)value).ToString("e17"));
                     }
                     else
                     {
-                        xmlWriter.WriteValue(thisOut.ToString());
+                        xmlWriter.WriteValue(value.ToString());
                     }
                 }
                 xmlWriter.WriteEndElement();
