@@ -603,8 +603,8 @@ namespace DraveVia
 
         private void CreateMultipleTaskWriters(IMultipleTasks taskManager)
         {
-            StringBuilder[] output = new StringBuilder[taskManager.NumberOfTasks];
-            XmlWriter[] writers = new XmlWriter[taskManager.NumberOfTasks];
+            StringBuilder[] stringBuilders = new StringBuilder[taskManager.NumberOfTasks];
+            XmlWriter[] xmlWriters = new XmlWriter[taskManager.NumberOfTasks];
             XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
             xmlWriterSettings.Indent = true;
             xmlWriterSettings.IndentChars = "  ";
@@ -615,11 +615,11 @@ namespace DraveVia
             xmlWriterSettings.ConformanceLevel = ConformanceLevel.Fragment;
             for (int i = 0; i < taskManager.NumberOfTasks; ++i)
             {
-                output[i] = new StringBuilder();
-                writers[i] = XmlWriter.Create(output[i], xmlWriterSettings);
+                stringBuilders[i] = new StringBuilder();
+                xmlWriters[i] = XmlWriter.Create(stringBuilders[i], xmlWriterSettings);
             }
-            this.MultipleTaskWriters.Add(taskManager, writers);
-            this.MultipleTaskStrings.Add(taskManager, output);
+            this.MultipleTaskWriters.Add(taskManager, xmlWriters);
+            this.MultipleTaskStrings.Add(taskManager, stringBuilders);
         }
         /// <summary>
         /// The buffers are spliced in by task index, not in the order the tasks ran.
