@@ -735,34 +735,34 @@ namespace DraveVia
             // The lookup and the insert share the journaler's lock, as in GetJournalObject.
             lock (journaler.UIDHashLock)
             {
-                foreach (var _obj in original)
+                foreach (var element in original)
                 {
                     writer.WriteStartElement("e");
-                    if (_obj == null)
+                    if (element == null)
                     {
                         writer.WriteValue("null");
                     }
                     else if (type == typeof(double))
                     {
-                        writer.WriteValue(((double)_obj).ToString("e17"));
+                        writer.WriteValue(((double)element).ToString("e17"));
                     }
                     else if (useOriginalType)
                     {
-                        writer.WriteValue(_obj.ToString());
+                        writer.WriteValue(element.ToString());
                     }
-                    else if (journaler.UIDHash.ContainsKey(_obj))
+                    else if (journaler.UIDHash.ContainsKey(element))
                     {
-                        writer.WriteValue(journaler.GetJournalObjectFromHash(_obj, writer).ToString());
+                        writer.WriteValue(journaler.GetJournalObjectFromHash(element, writer).ToString());
                     }
                     else if (type.IsArray)
                     {
-                        ((IJournible)new JournalArrayObject((Array)_obj)).WriteXml(writer, journaler);
+                        ((IJournible)new JournalArrayObject((Array)element)).WriteXml(writer, journaler);
                     }
                     else
                     {
                         // Constructing the JournalObject registers the element, so a later occurrence
                         // reuses its UID.
-                        writer.WriteValue(new JournalObject(journaler, writer, _obj).ToString());
+                        writer.WriteValue(new JournalObject(journaler, writer, element).ToString());
                     }
                     writer.WriteEndElement();
                 }
