@@ -445,11 +445,11 @@ namespace DraveVia
             xmlWriter.WriteAttributeString("time", DateTime.Now.ToString("o"));  // ISO 8601
             // Out parameters have no value on entry, so they produce an empty ParamN element. This
             // keeps the indices aligned with the signature.
-            for (int i = 0; i < info.PI.Length; ++i)
+            for (int i = 0; i < info.Parameters.Length; ++i)
             {
                 xmlWriter.WriteStartElement("Param" + i.ToString());
-                xmlWriter.WriteAttributeString("type", info.PI[i].ParameterType.FullName);
-                if (!entering || !info.PI[i].IsOut)
+                xmlWriter.WriteAttributeString("type", info.Parameters[i].ParameterType.FullName);
+                if (!entering || !info.Parameters[i].IsOut)
                 {
                     var value = values[valueIndex++];
                     if (value == null)
@@ -483,17 +483,17 @@ namespace DraveVia
             }
             // A single array parameter is assumed to have received the whole params array, so the
             // args are journaled as one array.
-            if (info.PI.Length == 1 && (info.PI[0].ParameterType.FullName.EndsWith("[]") ||
-                                        info.PI[0].ParameterType.FullName.EndsWith("[]&")))
+            if (info.Parameters.Length == 1 && (info.Parameters[0].ParameterType.FullName.EndsWith("[]") ||
+                                                info.Parameters[0].ParameterType.FullName.EndsWith("[]&")))
             {
-                output.Add(GetJournalObject(originals, writer, info.PI[0].ParameterType));
+                output.Add(GetJournalObject(originals, writer, info.Parameters[0].ParameterType));
             }
             else
             {
                 int currentOriginalIndex = 0;
-                for (int i = 0; i < info.PI.Length; ++i)
+                for (int i = 0; i < info.Parameters.Length; ++i)
                 {
-                    ParameterInfo pInfo = info.PI[i];
+                    ParameterInfo pInfo = info.Parameters[i];
                     if (!entering || !pInfo.IsOut)
                     {
                         output.Add(GetJournalObject(originals[currentOriginalIndex], writer, pInfo.ParameterType));
@@ -660,7 +660,7 @@ namespace DraveVia
         private struct CallInfo
         {
             public readonly string Function;
-            public readonly ParameterInfo[] PI;
+            public readonly ParameterInfo[] Parameters;
 
             /// <summary>
             /// For a frustum call the name is qualified by the enclosing type, e.g.
@@ -670,7 +670,7 @@ namespace DraveVia
             {
                 this.Function = ((frustum) ? method.ReflectedType.ReflectedType.Name + "." : "") +
                                 method.ReflectedType.Name + "." + method.Name;
-                this.PI = method.GetParameters();
+                this.Parameters = method.GetParameters();
             }
         }
     }
