@@ -666,7 +666,7 @@ namespace DraveVia
             /// For a frustum call the name is qualified by the enclosing type, e.g.
             /// "Outer.Inner.Method".
             /// </summary>
-            public CallInfo(Journaler intJournaler, bool frustum, MethodBase method)
+            public CallInfo(Journaler journaler, bool frustum, MethodBase method)
             {
                 this.Function = ((frustum) ? method.ReflectedType.ReflectedType.Name + "." : "") +
                                 method.ReflectedType.Name + "." + method.Name;
@@ -685,21 +685,21 @@ namespace DraveVia
         private static uint nextUID;
         public string Label { get; set; }
 
-        public JournalObject(Journaler intJournaler, XmlWriter writer, object original)
+        public JournalObject(Journaler journaler, XmlWriter writer, object original)
         {
             this.original = original;
             this.uid = nextUID;
             ++nextUID;
             this.Label = null;
-            intJournaler.UIDHash.Add(original, this);
+            journaler.UIDHash.Add(original, this);
             if (writer != null)
             {
-                if (!intJournaler.mappingsToOutput.ContainsKey(writer))
+                if (!journaler.mappingsToOutput.ContainsKey(writer))
                 {
-                    intJournaler.mappingsToOutput.Add(writer, new Stack<object>());
+                    journaler.mappingsToOutput.Add(writer, new Stack<object>());
                 }
-                intJournaler.mappingsToOutput[writer].Push(original);
-                intJournaler.writerMappings.Add(this, new List<XmlWriter> { writer });
+                journaler.mappingsToOutput[writer].Push(original);
+                journaler.writerMappings.Add(this, new List<XmlWriter> { writer });
             }
         }
         public uint UID { get { return this.uid; } }
