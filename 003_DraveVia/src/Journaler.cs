@@ -65,7 +65,7 @@ namespace DraveVia
         internal Dictionary<XmlWriter, Stack<object>> mappingsToOutput =
             new Dictionary<XmlWriter, Stack<object>>();
 
-        private static string CurrentYear
+        private static string CopyrightYear
         {
             get { return "2014"; }
         }
@@ -536,7 +536,7 @@ namespace DraveVia
         private void WriteApplicationHeader(XmlWriter writer, DCM2 dcm)
         {
             string newLine = "\r\n\t";
-            string header = newLine + "DCM .NET Journal File, Copyright " + CurrentYear + " Siemens Industry Software";
+            string header = newLine + "DCM .NET Journal File, Copyright " + CopyrightYear + " Siemens Industry Software";
             header += newLine + "DCM2 version " + dcm.GetVersion();
             header += newLine;
             header += newLine + ".NET Version        : " + Environment.Version;
