@@ -55,7 +55,7 @@ public class JournalerTests
     }
 
     [Fact]
-    public void Job16_JournalsCallsArgumentsReturnsUidMappingsAndHeader()
+    public void JournalsCallsArgumentsReturnsUidMappingsAndHeader()
     {
         string folder = Run(() =>
         {
@@ -81,7 +81,7 @@ public class JournalerTests
     }
 
     [Fact]
-    public void Job17_EvaluationsEmbedSnapshotsThatExtractXmitsWrites()
+    public void EvaluationsEmbedSnapshotsThatExtractXmitsWrites()
     {
         string folder = Run(() =>
         {
@@ -116,7 +116,7 @@ public class JournalerTests
     }
 
     [Fact]
-    public void Job18_ReplayPlaysTheJournalsCallsAgain()
+    public void ReplayPlaysTheJournalsCallsAgain()
     {
         string folder = Run(() =>
         {
