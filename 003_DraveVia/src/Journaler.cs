@@ -542,19 +542,25 @@ namespace DraveVia
             header += newLine + ".NET Version        : " + Environment.Version;
             header += newLine + "Operating System    : " + Environment.OSVersion.ToString();
             header += newLine + "No. of Logical CPUs : " + Environment.ProcessorCount;
-            ManagementObjectSearcher objectSearch = new ManagementObjectSearcher("select * from Win32_Processor");
-            foreach (ManagementObject prop in objectSearch.Get())
+            using (ManagementObjectSearcher objectSearch = new ManagementObjectSearcher("select * from Win32_Processor"))
+            using (ManagementObjectCollection processors = objectSearch.Get())
             {
-                header += newLine + "CPU Name            : " + prop["Name"];
+                foreach (ManagementObject prop in processors)
+                {
+                    header += newLine + "CPU Name            : " + prop["Name"];
+                }
             }
-            ManagementObjectSearcher getPhysicalMemory =
-                new ManagementObjectSearcher("select * from Win32_OperatingSystem");
             double totalMemory = 0;
             double freeMemory = 0;
-            foreach (ManagementObject prop in getPhysicalMemory.Get())
+            using (ManagementObjectSearcher getPhysicalMemory =
+                new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+            using (ManagementObjectCollection systems = getPhysicalMemory.Get())
             {
-                totalMemory = Convert.ToUInt64(prop["TotalVisibleMemorySize"]);
-                freeMemory = Convert.ToUInt64(prop["FreePhysicalMemory"]);
+                foreach (ManagementObject prop in systems)
+                {
+                    totalMemory = Convert.ToUInt64(prop["TotalVisibleMemorySize"]);
+                    freeMemory = Convert.ToUInt64(prop["FreePhysicalMemory"]);
+                }
             }
             // The WMI values are in kilobytes, so dividing by 2^20 gives gigabytes. Example:
             // 16777216 KB becomes "16.00GB".

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string queryString;
 
@@ -18,7 +18,7 @@ namespace System.Management
         }
 
         /// <summary>One object per result of "select * from Class".</summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             switch (queryString.Substring(queryString.LastIndexOf(' ') + 1))
             {
@@ -27,7 +27,7 @@ namespace System.Management
                 case "Win32_OperatingSystem":
                     var memory = File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':'))
                         .ToDictionary(p => p[0], p => p[1].Trim().Split(' ')[0]);
-                    return new List<ManagementObject> { new ManagementObject(new Dictionary<string, object> {
+                    return new ManagementObjectCollection { new ManagementObject(new Dictionary<string, object> {
                         { "TotalVisibleMemorySize", ulong.Parse(memory["MemTotal"]) },
                         { "FreePhysicalMemory", ulong.Parse(memory["MemFree"]) } }) };
             }
@@ -35,9 +35,9 @@ namespace System.Management
         }
 
         /// <summary>One processor per physical package, as the Windows service counts them.</summary>
-        private static List<ManagementObject> Processors()
+        private static ManagementObjectCollection Processors()
         {
-            var output = new List<ManagementObject>();
+            var output = new ManagementObjectCollection();
             var packages = new HashSet<string>();
             foreach (var block in File.ReadAllText("/proc/cpuinfo").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -53,6 +53,19 @@ namespace System.Management
                 output.Add(new ManagementObject(new Dictionary<string, object> { { "Name", name } }));
             }
             return output;
+        }
+
+        /// <summary>Nothing is held between queries here.</summary>
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>The results of a query; they hold nothing to release here.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 
