@@ -1217,9 +1217,9 @@ namespace InventorConnect
             {
                 string messageBoxTitle = Resources.DocNotOpenTitle;
                 string messageBoxBody = "";
-                string notNamedDocBodyPart1 = String.Format(Resources.DocNotOpenBodyPart1, _designShareFullFileName);
-                string notNamedDocBodyPart2 = Resources.DocNotOpenBodyPart2;
-                messageBoxBody = notNamedDocBodyPart1 + "\n\n" + notNamedDocBodyPart2;
+                string docNotOpenBodyPart1 = String.Format(Resources.DocNotOpenBodyPart1, _designShareFullFileName);
+                string docNotOpenBodyPart2 = Resources.DocNotOpenBodyPart2;
+                messageBoxBody = docNotOpenBodyPart1 + "\n\n" + docNotOpenBodyPart2;
 
                 // Show messagebox before attempting to start collaboration and close any existing windows or objects.
                 MessageBoxButtons buttons = MessageBoxButtons.YesNo;
