@@ -41,7 +41,7 @@ namespace InventorConnect
         {
             HandlingCode = Inventor.HandlingCodeEnum.kEventNotHandled;
 
-            Inventor.Document doc = (Inventor.Document)TransactionObject.Document;
+            Inventor.Document doc = TransactionObject.Document;
             if (doc.FullDocumentName == _designShareFullFileName)
             {
                 _isDesignShareDocDirty = true;
@@ -51,7 +51,7 @@ namespace InventorConnect
         {
             HandlingCode = Inventor.HandlingCodeEnum.kEventNotHandled;
 
-            Inventor.Document doc = (Inventor.Document)TransactionObject.Document;
+            Inventor.Document doc = TransactionObject.Document;
             if (doc.FullDocumentName == _designShareFullFileName)
             {
                 _isDesignShareDocDirty = true;
