@@ -37,8 +37,8 @@ namespace InventorConnect
         {
             if (strUrl != null)
             {
-                String strHttps = ServerData.GetServerUrl() + "/invconnect-plugin/";
-                if (strUrl.ToLower().StartsWith(strHttps) && strUrl.ToLower().EndsWith(".html"))
+                String strPluginUrl = ServerData.GetServerUrl() + "/invconnect-plugin/";
+                if (strUrl.ToLower().StartsWith(strPluginUrl) && strUrl.ToLower().EndsWith(".html"))
                 {
                     _strUrl = strUrl.ToLower();
                 }

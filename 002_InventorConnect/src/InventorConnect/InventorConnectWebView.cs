@@ -116,9 +116,9 @@ namespace InventorConnect
              {
                 if (_collaborationPanel != null)
                 {
-                    String strHttps = ServerData.GetServerUrl() + "/invconnect-plugin/panel.html";
+                    String strPanelUrl = ServerData.GetServerUrl() + "/invconnect-plugin/panel.html";
                     Process process = Process.GetCurrentProcess();
-                    string strUrl = strHttps + "?pid=" + process.Id + "&port=" + ServerData.SocketPort;
+                    string strUrl = strPanelUrl + "?pid=" + process.Id + "&port=" + ServerData.SocketPort;
                     
                     Inventor.Application inventorApp = _addInServer.GetInventorApp();
                     if (inventorApp != null && !String.IsNullOrEmpty(inventorApp.LanguageCode))
