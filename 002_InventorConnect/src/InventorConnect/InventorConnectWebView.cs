@@ -218,8 +218,7 @@ namespace InventorConnect
 
         public bool IsPanelWindow( DockableWindow docWin )
         {
-            DockableWindow panelWindow = _collaborationPanel as DockableWindow;
-            if (docWin == panelWindow)
+            if (docWin == _collaborationPanel)
             {
                 return true;
             }
