@@ -63,11 +63,11 @@ namespace InventorConnect
                 Create();
                 if (_webBrowserDialog != null)
                 {
-                    string urlIIS = ServerData.GetServerUrl() + "/invconnect-plugin/viewer3D.html";
+                    string viewerUrl = ServerData.GetServerUrl() + "/invconnect-plugin/viewer3D.html";
                     // The caller's string becomes the whole query, so it must have no leading "?"
                     // and must already be encoded. For example, "svf=a" gives
                     // ".../viewer3D.html?svf=a".
-                    _webBrowserDialog.Navigate(urlIIS + "?" + url);
+                    _webBrowserDialog.Navigate(viewerUrl + "?" + url);
 
                     // restore window state
                     if (!flagWebDialogNullBefore && _webBrowserDialog.WindowState == WindowsSizeEnum.kMinimize)
