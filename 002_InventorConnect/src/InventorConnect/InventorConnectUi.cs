@@ -198,15 +198,15 @@ namespace InventorConnect
 
                     if (mainPanel != null && lws != null)
                     {
-                        bool isShared = mainPanel.IsInventorPanelVisible();
+                        bool isPanelVisible = mainPanel.IsInventorPanelVisible();
                         // A hide in progress counts the panel as hidden, even if it still reports
                         // itself visible.
                         if (fromOnHide)
                         {
-                            if (isShared)
-                                isShared = false;
+                            if (isPanelVisible)
+                                isPanelVisible = false;
                         }
-                        if (isShared || lws.IsIn3DPrintPreviewMode())
+                        if (isPanelVisible || lws.IsIn3DPrintPreviewMode())
                         {
                             EntryButton.Instance.SetDynamicEffectAsyc(EDynamicEffect.Normal);
                             EntryButton.Instance.SetVisibilityAsyc(Visibility.Hidden);
