@@ -320,7 +320,7 @@ namespace DraveVia
             }
             // A constructor call opens a new journal file for this instance. The file index is the
             // number of writers created so far.
-            if (method as ConstructorInfo != null)
+            if (method is ConstructorInfo)
             {
                 XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
                 xmlWriterSettings.Indent = true;
@@ -382,12 +382,12 @@ namespace DraveVia
             WriteArguments(info, writer, false, args);
             string retValString = null;
             string retValType = null;
-            if (method as ConstructorInfo != null)
+            if (method is ConstructorInfo)
             {
                 retValString = GetJournalObject(retVal, writer, typeof(DCM2)).ToString();
                 retValType = typeof(DCM2).ToString();
             }
-            else if (method as MethodInfo != null)
+            else if (method is MethodInfo)
             {
                 Type type = ((MethodInfo)method).ReturnType;
                 retValType = type.ToString();
@@ -396,7 +396,7 @@ namespace DraveVia
                 {
                     // "e17" writes doubles with enough digits for the journal to reproduce them
                     // exactly.
-                    retValString = (output != null) ? (output as double? != null ? ((double)output).ToString("e17") : output.ToString()) : "null";
+                    retValString = (output != null) ? ((output is double) ? ((double)output).ToString("e17") : output.ToString()) : "null";
                 }
             }
             if (retValString != null)
@@ -429,7 +429,7 @@ namespace DraveVia
                 }
                 mappingsToOutput[writer].Clear();
             }
-            if (method as ConstructorInfo != null)
+            if (method is ConstructorInfo)
             {
                 // The machine header is written only after the constructor returns, because it
                 // needs the version of the new instance.
@@ -456,11 +456,11 @@ namespace DraveVia
                     {
                         xmlWriter.WriteValue("null");
                     }
-                    else if (value as IJournible != null)
+                    else if (value is IJournible)
                     {
                         ((IJournible)value).WriteXml(xmlWriter, this);
                     }
-                    else if (value as double? != null)
+                    else if (value is double)
                     {
                         xmlWriter.WriteValue(((double)value).ToString("e17"));
                     }
@@ -577,7 +577,7 @@ namespace DraveVia
                 return;
             }
             // A constructor has no instance before it runs, so it gets only an End snapshot.
-            if (method as ConstructorInfo != null && entering)
+            if (method is ConstructorInfo && entering)
             {
                 return;
             }
